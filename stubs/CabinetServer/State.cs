@@ -6,12 +6,24 @@ public partial class Account
     public required string Email { get; set; }
     public string Password { get; set; } = "";
     public string DisplayName { get; set; } = "";
+
+    /// <summary>Starts at zero; only the control route credits it.</summary>
+    public decimal Balance { get; set; }
+
+    /// <summary>Null: no subscription. Only the control route grants one.</summary>
+    public DateTime? SubscriptionUntil { get; set; }
 }
 
 /// <summary>The stand-in's in-memory state; each Routes/*.cs part adds its topic. Lock on it to change it.</summary>
 public partial class State
 {
-    public Dictionary<string, Account> Accounts { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public const string DemoEmail = "demo@example.com";
+    public const string DemoPassword = "demo-password";
+
+    public Dictionary<string, Account> Accounts { get; } = new(StringComparer.OrdinalIgnoreCase)
+    {
+        [DemoEmail] = new Account { Email = DemoEmail, Password = DemoPassword, DisplayName = "Демо" }
+    };
 
     /// <summary>Bearer token → account e-mail.</summary>
     public Dictionary<string, string> Tokens { get; } = new();

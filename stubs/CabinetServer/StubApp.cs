@@ -21,6 +21,7 @@ public static class StubApp
         app.MapSupport();
         app.MapGames();
         app.MapVpn();
+        app.MapServices();
         app.MapControl();
         return app;
     }

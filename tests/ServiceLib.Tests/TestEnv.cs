@@ -1,6 +1,11 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using CabinetServer;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using ServiceLib.Services.ZalbeLorCabinet;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -18,16 +23,39 @@ internal static class TestEnv
         Environment.SetEnvironmentVariable("APP_DATA_DIR", DataDir);
     }
 
+    private static WebApplication? _app;
+
     private static readonly Lazy<string> CabinetUrl = new(() =>
     {
         var url = $"http://127.0.0.1:{FreePort()}/";
-        CabinetServer.StubApp.Build(url.TrimEnd('/')).StartAsync().GetAwaiter().GetResult();
+        _app = StubApp.Build(url.TrimEnd('/'));
+        _app.StartAsync().GetAwaiter().GetResult();
         Environment.SetEnvironmentVariable("CABINET_URL", url);
         return url;
     });
 
     /// <summary>The stand-in's base address; CABINET_URL points CabinetApi at it.</summary>
     public static string Cabinet => CabinetUrl.Value;
+
+    public static State State => (_ = Cabinet) is not null ? _app!.Services.GetRequiredService<State>() : null!;
+
+    /// <summary>A client signed in as the seeded account (sign-in itself is tested through the API).</summary>
+    public static CabinetApi SignedIn(string email = State.DemoEmail)
+    {
+        var state = State;
+        var acc = state.Accounts[email];
+        var api = new CabinetApi();
+        api.HandleAuthResponse(new AuthResponse { AccessToken = state.IssueToken(acc), Email = acc.Email, DisplayName = acc.DisplayName });
+        return api;
+    }
+
+    /// <summary>A test's own call to the stand-in's control route (credit, subscription, …).</summary>
+    public static async Task ControlAsync(string path, object body)
+    {
+        using var http = new HttpClient();
+        var resp = await http.PostAsJsonAsync(Cabinet + path.TrimStart('/'), body);
+        resp.EnsureSuccessStatusCode();
+    }
 
     public static int FreePort()
     {
