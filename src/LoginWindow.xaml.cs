@@ -524,7 +524,7 @@ public partial class LoginWindow : Window
 
     /// <summary>Глаз: показывает или скрывает пароль. Два поля держим в синхроне
     /// под флагом, чтобы обратный ход не зациклился.</summary>
-    private void TogglePlain(PasswordBox secret, TextBox plain, Path slash, Border eye)
+    private void TogglePlain(PasswordBox secret, TextBox plain, System.Windows.Shapes.Path slash, Border eye)
     {
         var show = plain.Visibility != Visibility.Visible;
         // The flag stops the TextChanged handler of the plain box from copying the same text
@@ -931,8 +931,11 @@ public partial class LoginWindow : Window
             // After a request the redeem button is enabled only for a full six digits, matching
             // the check in OnCodeTextChanged.
             btnRedeem.IsEnabled = (txtCode.Text ?? "").Count(char.IsDigit) == CodeLength;
+            // The refreshes clear the error labels; the error the request just wrote is kept.
+            var (emailError, regError, passwordBorder) = (lblEmailError.Text, lblRegError.Text, boxPassword.BorderBrush);
             RefreshEmailButton();
             RefreshRegisterButton();
+            (lblEmailError.Text, lblRegError.Text, boxPassword.BorderBrush) = (emailError, regError, passwordBorder);
         }
     }
 }

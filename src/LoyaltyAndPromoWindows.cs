@@ -56,7 +56,7 @@ public class WheelWindow : SimpleListWindow
             _wheelCanvas = new Canvas { Width = 320, Height = 320, HorizontalAlignment = HorizontalAlignment.Center };
             // The rotation centre (160,160) is the middle of the 320×320 canvas, so the wheel
             // spins in place. It must change together with the canvas size.
-            _rotate = new RotateTransform(0, 160, 160);
+            _rotate = new RotateTransform(_currentAngle, 160, 160);
             _wheelCanvas.RenderTransform = _rotate;
             DrawWheel(_wheelCanvas, _prizes, 320);
 
@@ -285,7 +285,7 @@ public class WheelWindow : SimpleListWindow
                 ShowResult(prize, emoji, prizeType, prizeValue);
                 // Rebuilding reloads the config, which refreshes the spins-today count and
                 // can_spin. The rebuild clears the container and creates a new canvas and
-                // RotateTransform, so the old animation target is dropped.
+                // RotateTransform at the stored angle, so the old animation target is dropped.
                 await BuildAsync();
             };
             _rotate.BeginAnimation(RotateTransform.AngleProperty, anim);

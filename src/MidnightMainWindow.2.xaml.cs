@@ -10,7 +10,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using ServiceLib.Common;
 using ServiceLib.Enums;
-using ServiceLib.Events;
 using ServiceLib.Handler;
 using ServiceLib.Handler.Builder;
 using ServiceLib.Handler.SysProxy;
@@ -165,7 +164,7 @@ public partial class MidnightMainWindow : Window
             SetConnecting();
 
             // Мешающие VPN останавливаем; не вышло — не подключаемся.
-            if (!StopRivalVpns(askFirst: true))
+            if (!StopRivalVpns(warnIfBlocked: true))
             {
                 SetDisconnected();
                 return;

@@ -111,36 +111,14 @@ public partial class MidnightMainWindow : Window
         catch { }
     }
 
-    // ===== History tab — fetch transactions, render each as a Midnight card.
-
-    private async Task LoadHistoryTabAsync()
+    private static void AddShareItem(ContextMenu menu, string header, Action action)
     {
-        // The list is cleared before the fetch, so a failed request leaves it empty rather than
-        // stale.
-        if (_histor != null) { _histor.Items.Clear(); }
-        try
-        {
-            var arr = await _api.GetTransactionsAsync();
-
-            if (_histor != null && arr.ValueKind == JsonValueKind.Array)
-            {
-                foreach (var tx in arr.EnumerateArray())
-                {
-                    // Fields are read with GetString, so a non-string value raises and ends the
-                    // load through the catch below. Cards already added stay in the list.
-                    string? S(string k) { return tx.TryGetProperty(k, out var v) ? v.GetString() : null; }
-
-                    var type   = S("type") ?? "";
-                    var amount = (long)(tx.TryGetProperty("amount_kopeks", out var av) ? av.GetInt64() : 0);
-                    var desc   = S("description") ?? S("title") ?? type;
-                    var date   = S("created_at") ?? "";
-
-                    _histor.Items.Add(BuildHistoryCard(amount, type, desc, date));
-                }
-            }
-        }
-        catch (Exception ex) { Logging.SaveLog("Midnight.LoadHistoryTab", ex); }
+        var item = new MenuItem { Header = header };
+        item.Click += (_, _) => action();
+        menu.Items.Add(item);
     }
+
+    // ===== History tab — fetch transactions, render each as a Midnight card.
 
     // Render one transaction card: title bold, description underneath, date in mono
     // and small at the bottom. Sign mirrors amount (+/-) so income is green, spend red.
@@ -213,28 +191,6 @@ public partial class MidnightMainWindow : Window
     }
 
     // ===== Support tab — ticket list. =====
-
-    // Fetch tickets and rebuild the ticket list.
-    private async Task LoadSupportTabAsync()
-    {
-        // The list and the placeholder are reset before the fetch for the same reason as in the
-        // history tab.
-        if (_supList != null) { _supList.Items.Clear(); }
-        if (_supEmpty != null) { _supEmpty.Visibility = Visibility.Collapsed; }
-
-        try
-        {
-            var arr = await _api.GetTicketsAsync();
-            if (_supList != null && arr.ValueKind == JsonValueKind.Array)
-            {
-                foreach (var t in arr.EnumerateArray())
-                {
-                    _supList.Items.Add(BuildTicketCard(t));
-                }
-            }
-        }
-        catch (Exception ex) { Logging.SaveLog("Midnight.LoadSupportTab", ex); }
-    }
 
     // Single ticket list card: title, update time, status pill. Clicking the
     // card opens the ticket.
@@ -327,6 +283,17 @@ public partial class MidnightMainWindow : Window
             if (dlg.ShowDialog() == true) { LoadSupportTabAsync(); }
         }
         catch (Exception ex) { Logging.SaveLog("Midnight.NewTicket", ex); }
+    }
+
+    // Opens the ticket's chat; the list is reloaded after it closes, to show new replies or status.
+    private void OpenTicket(string id)
+    {
+        try
+        {
+            new TicketChatWindow(_api, id) { Owner = this }.ShowDialog();
+            _ = LoadSupportTabAsync();
+        }
+        catch (Exception ex) { Logging.SaveLog("Midnight.OpenTicket", ex); }
     }
 
     private void OnReview(object sender, RoutedEventArgs e)

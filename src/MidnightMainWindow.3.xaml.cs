@@ -46,7 +46,7 @@ namespace v2rayN.Views
                             // tunnel. The flag is cleared so that Disconnect takes the proxy
                             // branch and also stops FailoverMonitor.
                             _connectedViaTunnel = false;
-                            TrySetSystemProxy(ESysProxyType.ForcedProxy);
+                            await TrySetSystemProxy(ESysProxyType.ForcedChange);
                             SetConnected();
                             ShowToast("Подключены к запасной точке входа.");
                         }
@@ -94,6 +94,17 @@ namespace v2rayN.Views
                 await SysProxyHandler.UpdateSysProxy(config, false);
             }
             catch (Exception ex) { Logging.SaveLog("Midnight.ClearSystemProxy", ex); }
+        }
+
+        private async Task TrySetSystemProxy(ESysProxyType type)
+        {
+            try
+            {
+                var config = AppManager.Instance.Config;
+                config.SystemProxyItem.SysProxyType = type;
+                await SysProxyHandler.UpdateSysProxy(config, false);
+            }
+            catch (Exception ex) { Logging.SaveLog("Midnight.SetSystemProxy", ex); }
         }
 
         // Универсальный провал: гасим ядро, системный прокси, а при туннеле — и его.
@@ -248,8 +259,8 @@ namespace v2rayN.Views
             statsRow.Visibility = Visibility.Collapsed;
             errorBlock.Visibility = Visibility.Collapsed;
             StartPulseRing(on: true);
-            // The icons are set to the connected look as early as the connecting phase.
-            ApplyStateIcons(connected: true);
+            // The icons take the connecting look for the whole connecting phase.
+            ApplyStateIcons(connecting: true);
         }
 
         // Вращающийся блик по кругу кнопки «Подключиться» — весь период «Подключаем…».
@@ -650,7 +661,7 @@ namespace v2rayN.Views
                 BorderThickness = new Thickness(1),
             };
         }
-        private void OnNavTopupClick(object sender, RoutedEventArgs e) => ShowTab("topup");
+        private void OnNavTopupClick(object sender, RoutedEventArgs e) => OnNavTopup(sender, null);
         private void OnNavDevices(object sender, MouseButtonEventArgs e) { ShowTab("devices"); _ = LoadDevicesTabAsync(); }
         private void OnNavReferral(object sender, MouseButtonEventArgs e) { ShowTab("referral"); _ = LoadReferralTabAsync(); }
         private void OnNavHistory(object sender, MouseButtonEventArgs e) { ShowTab("history"); _ = LoadHistoryTabAsync(); }

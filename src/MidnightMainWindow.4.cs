@@ -349,7 +349,7 @@ public partial class MidnightMainWindow : Window
                 }
                 return;
             }
-            var win = new LegalDocumentWindow(FdLegal.DocTitle((sender as FrameworkElement)?.Tag as string), html) { Owner = this };
+            var win = new LegalDocWindow(FdLegal.DocTitle((sender as FrameworkElement)?.Tag as string), html) { Owner = this };
             win.ShowDialog();
         }
         catch (Exception ex)

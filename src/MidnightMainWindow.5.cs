@@ -75,6 +75,9 @@ namespace v2rayN.Views
         /// <summary>Имя + адрес + порт вместе: одинаковое имя бывает на разных адресах.</summary>
         internal static string RowKey(ProfileItem p) => $"{p.Remarks}|{p.Address}|{p.Port}";
 
+        /// <summary>Только имя: после синка адрес сервера может смениться, а имя остаётся.</summary>
+        internal static string NameKey(ProfileItem p) => p.Remarks ?? "";
+
         /// <summary>Выбранная нода — сравнение по IndexId, а не по имени, иначе две записи с одним
         /// именем подсвечиваются обе сразу.</summary>
         private bool IsProfileSelected(ProfileItem p) => p.IndexId == _selectedIndexId;

@@ -1,11 +1,9 @@
 using ReactiveUI;
-using ReactiveUI.Wpf;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using v2rayN.ViewModels;
 
 namespace v2rayN.Views;
 
@@ -38,7 +36,7 @@ public partial class MidnightMainWindow : Window
         catch (Exception ex) { ShowToast("Не удалось открыть привязку: " + ex.Message); }
     }
 
-    private void OnBuySlotClick(object sender, RoutedEventArgs e) => ShowTab("topup");
+    private void OnBuySlotClick(object sender, RoutedEventArgs e) => OnNavTopup(sender, null);
     #endregion
 
     #region Toast

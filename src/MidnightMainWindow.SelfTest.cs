@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Threading.Tasks;
 using ServiceLib.Common;
+using ServiceLib.Enums;
 using ServiceLib.Services.FastConnectCabinet;
 
 namespace v2rayN.Views;
@@ -23,8 +24,8 @@ public partial class MidnightMainWindow
         void Line<T>(string label, T value) => report.AppendLine($"{label}: {value}");
 
         // Строка отчёта: «метка: результат замера».
-        async Task Speed(string label, string url) => Line(label, await MeasureAsync(url));
-        async Task Udp(string label) => Line(label, await MeasureUdpAsync());
+        async Task Speed(string label, string url) => Line(label, await ProbeUrlAsync(url));
+        async Task Udp(string label) => Line(label, await UdpProbeAsync());
 
         report.AppendLine($"Самопроверка туннеля, {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
         try
@@ -35,15 +36,15 @@ public partial class MidnightMainWindow
 
             // After 60 one-second waits the count may still be zero, and the test goes on anyway.
             Line("серверов в списке", _allProfiles.Count);
-            Line("адрес до подключения", await FetchPublicIpAsync());
-            Line("[без VPN] игры", await FetchGameRegionAsync());
+            Line("адрес до подключения", await PublicIpAsync());
+            Line("[без VPN] игры", await ServicesProbeAsync());
 
             // ---- обычный режим ----
-            VpnModeSettings.Mode = EVpnMode.Standard;
+            VpnModeSettings.Mode = EVpnMode.Proxy;
             UpdateModeCards();
             // The timing covers only ConnectAsync, not the pause that follows.
             var sw = Stopwatch.StartNew();
-            await ConnectAsync(isManual: false);
+            await ConnectAsync();
             sw.Stop();
             Line("[обычный режим] подключение", $"{(_isConnected ? "есть" : "НЕТ")} за {sw.ElapsedMilliseconds} мс");
             if (_isConnected)
@@ -55,7 +56,7 @@ public partial class MidnightMainWindow
                 await Speed("[обычный режим] ya.ru", "https://ya.ru");
                 Line("[обычный режим] скорость", await MeasureSpeedAsync());
                 await Udp("[обычный режим] UDP (игры, голос)");
-                Line("[обычный режим] игры", await FetchGameRegionAsync());
+                Line("[обычный режим] игры", await ServicesProbeAsync());
                 await DisconnectAsync();
                 // The pause after disconnecting keeps the mode switch from overlapping the
                 // teardown.
@@ -63,10 +64,10 @@ public partial class MidnightMainWindow
             }
 
             // ---- туннельный режим ----
-            VpnModeSettings.Mode = EVpnMode.Tun;
+            VpnModeSettings.Mode = EVpnMode.Tunnel;
             UpdateModeCards();
             sw.Restart();
-            await ConnectAsync(isManual: false);
+            await ConnectAsync();
             sw.Stop();
             Line("[туннель] подключение", $"{(_isConnected ? "есть" : "НЕТ")}, через туннель: {_connectedViaTunnel}, за {sw.ElapsedMilliseconds} мс");
 
@@ -75,19 +76,19 @@ public partial class MidnightMainWindow
             if (_isConnected)
             {
                 await Task.Delay(2500); // туннелю нужно время, чтобы встать
-                Line("адрес в туннеле", await FetchPublicIpAsync());
+                Line("адрес в туннеле", await PublicIpAsync());
                 await Speed("ya.ru (должен идти напрямую)", "https://ya.ru");
                 await Speed("youtube (через сервер)", "https://www.youtube.com");
                 await Speed("vk.com (напрямую)", "https://vk.com");
                 await Speed("telegram (через сервер)", "https://web.telegram.org");
                 Line("[туннель] скорость", await MeasureSpeedAsync());
                 await Udp("[туннель] UDP (игры, голос)");
-                Line("[туннель] игры", await FetchGameRegionAsync());
+                Line("[туннель] игры", await ServicesProbeAsync());
                 await DisconnectAsync();
                 await Task.Delay(2000);
                 // Compare this with the address taken before connecting to check that traffic
                 // leaves the tunnel after disconnect.
-                Line("адрес после отключения", await FetchPublicIpAsync());
+                Line("адрес после отключения", await PublicIpAsync());
             }
         }
         catch (Exception ex)

@@ -12,8 +12,6 @@ using ServiceLib.Handler;
 using ServiceLib.Manager;
 using ServiceLib.Models.Configs;
 using ServiceLib.Models.Entities;
-using ServiceLib.Models.Enums;
-using ServiceLib.Resx;
 using ServiceLib.Services.FastConnectCabinet;
 using v2rayN.Common;
 using v2rayN.Views;
@@ -241,7 +239,7 @@ public partial class MidnightMainWindow : Window
                 FitToWorkArea();
                 Logging.SaveLog("Midnight.Loaded: автозапуск — свернули в трей");
             }
-            StopRivalVpns(show: false);   // убить остатки другого VPN-клиента
+            StopRivalVpns(warnIfBlocked: false);   // убить остатки другого VPN-клиента
             await ClearStaleSysProxyAsync();
 
             // ── Фон: CoreInit + RefreshConfigs. Старт показывает txtSrvStatus,
@@ -256,7 +254,7 @@ public partial class MidnightMainWindow : Window
                     Logging.SaveLog("Midnight.Bg: CoreInit done");
 
                     Logging.SaveLog("Midnight.Bg: RefreshConfigs start");
-                    await FastConnectStartupService.RefreshConfigsAsync(
+                    await ZalbeLorStartupService.RefreshConfigsAsync(
                         AppManager.Instance.Config, _api, (_, _) => Task.CompletedTask);
                     Logging.SaveLog("Midnight.Bg: RefreshConfigs done");
                 }
@@ -279,9 +277,9 @@ public partial class MidnightMainWindow : Window
                 }));
             });
 
-            // persist: false applies the stored autoconnect value to the UI without writing it
-            // back.
-            ApplyAutoConnectVisual(VpnModeSettings.AutoConnect, persist: false);
+            // animate: false applies the stored autoconnect value to the UI without the toggle
+            // animation.
+            ApplyAutoConnectVisual(VpnModeSettings.AutoConnect, animate: false);
             if (VpnModeSettings.AutoConnect)
             {
                 _ = Task.Run(() => SetWindowsAutoRunAsync(true));
@@ -295,9 +293,9 @@ public partial class MidnightMainWindow : Window
                 // Falls back to "0.0.0" when the assembly has no version.
                 PcUpdateChecker.CleanupUpdateDir(
                     Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "0.0.0");
-                await CheckForUpdatesAsync(silent: false);
+                await CheckForUpdatesAsync(manual: false);
             });
-            _updateTimer.Tick += (_, _) => CheckForUpdatesAsync(silent: false);
+            _updateTimer.Tick += (_, _) => CheckForUpdatesAsync(manual: false);
             _updateTimer.Start();
 
             // Фоновое обновление списка серверов раз в 30 мин — без спиннера
@@ -307,7 +305,7 @@ public partial class MidnightMainWindow : Window
             // ── Самопроверка: --selftest-tun запускает проверку туннеля
             // без участия пользователя.
             if (Environment.GetCommandLineArgs().Any(v => v == "--selftest-tun"))
-                _ = RunTunnelSelfTestAsync();
+                _ = RunTunSelfTestAsync();
 
             // ── --selftest-hold <id>: длительная проверка туннеля
             // на выбранном сервере.

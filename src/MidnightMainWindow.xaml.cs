@@ -15,11 +15,9 @@ using ServiceLib.Handler;
 using ServiceLib.Manager;
 using ServiceLib.Models.Configs;
 using ServiceLib.Models.Entities;
-using ServiceLib.Resx;
 using ServiceLib.Services;
 using ServiceLib.Services.ZalbeLorCabinet;
 using v2rayN.Common;
-using v2rayN.Handler;
 
 namespace v2rayN.Views
 {
@@ -214,6 +212,14 @@ namespace v2rayN.Views
             {
                 Logging.SaveLog("Midnight.SelectAndConnect", ex);
             }
+        }
+
+        private void SelectProfile(string id)
+        {
+            _selectedIndexId = id;
+            AppManager.Instance.Config.IndexId = id;
+            _ = RefreshCurrentServer();
+            RenderServers();
         }
 
         private async void OnPingAll(object sender, MouseButtonEventArgs e)
@@ -501,7 +507,7 @@ namespace v2rayN.Views
                 _selectedIndexId = emergency.IndexId;   // своих ещё нет — ставим только в памяти
                 config.IndexId = emergency.IndexId;     // в БД не пишем
                 await RefreshCurrentServer();
-                await ConnectAsync(showLoading: true);
+                await ConnectAsync(exactServer: true);
 
                 if (!_isConnected)
                 {
@@ -537,7 +543,7 @@ namespace v2rayN.Views
                 _selectedIndexId = best;
                 config.IndexId = best;
                 await RefreshCurrentServer();
-                await ConnectAsync(showLoading: true);
+                await ConnectAsync(exactServer: true);
                 // The backup profile is removed only after reconnecting to the account's own
                 // server, so the connection never depends on a profile that is already gone.
                 await ConfigHandler.RemoveServersViaSubid(config, EmergencySubId, false);

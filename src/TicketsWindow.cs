@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using ServiceLib.Models;
-using ServiceLib.Resx;
 using ServiceLib.Services.ZalbeLorCabinet;
 
 namespace v2rayN.Views;
