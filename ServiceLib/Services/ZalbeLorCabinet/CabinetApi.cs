@@ -80,6 +80,8 @@ public partial class CabinetApi
     {
         using var req = new HttpRequestMessage(method, BaseUrl + path.TrimStart('/'));
         req.Headers.Add("X-Hwid", Hwid);
+        req.Headers.Add("X-Device-Model", Environment.MachineName);
+        req.Headers.Add("X-Platform", OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacOS() ? "macos" : "linux");
         var token = _session.AccessToken;
         if (!string.IsNullOrEmpty(token))
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);

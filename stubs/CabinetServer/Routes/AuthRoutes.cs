@@ -1,8 +1,148 @@
+using System.Text.RegularExpressions;
+
 namespace CabinetServer;
 
+/// <summary>Sign-in routes of the stand-in: bot pair code, pair sessions, e-mail and password, registration
+/// with captcha and e-mailed code, code by e-mail. Letters are printed on the console (see the control routes).</summary>
 public static partial class Routes
 {
+    public record PairCodeRequest(string Code);
+
+    public record EmailLoginRequest(string Email, string Password);
+
+    public record RegisterRequest(string? DisplayName, string Email, string Password, string? ReferralCode, string? CaptchaToken);
+
+    public record EmailCodeRequest(string Email, string? Code);
+
     public static void MapAuth(this WebApplication app)
     {
+        app.MapGet("/captcha", (State s) =>
+        {
+            var token = Guid.NewGuid().ToString("N");
+            lock (s) s.CaptchaTokens.Add(token);
+            return Results.Content($"""
+                <!doctype html><html><head><meta charset="utf-8"><title>Проверка</title></head>
+                <body style="font-family:sans-serif;text-align:center;padding-top:40px">
+                <p>Стенд: проверка «я не робот»</p>
+                <button onclick="window.chrome.webview.postMessage('{token}')">Я не робот</button>
+                </body></html>
+                """, "text/html; charset=utf-8");
+        });
+
+        app.MapPost("/auth/pair-code", (PairCodeRequest req, HttpRequest http, State s) =>
+        {
+            Account? acc;
+            lock (s)
+            {
+                acc = s.PairCodes.Remove(req.Code ?? "", out var email) ? s.Accounts.GetValueOrDefault(email) : null;
+            }
+            return acc == null ? Results.Problem("Код неверный или устарел", statusCode: 404) : Results.Ok(s.SignIn(acc, http));
+        });
+
+        app.MapPost("/auth/pair-sessions", (State s) =>
+        {
+            var id = Guid.NewGuid().ToString("N");
+            lock (s) s.PairSessions[id] = new State.PairSession { ExpiresAt = DateTime.UtcNow.AddSeconds(State.PairSessionSeconds) };
+            return Results.Ok(new { SessionId = id, ExpiresIn = State.PairSessionSeconds });
+        });
+
+        app.MapGet("/auth/pair-sessions/{id}", (string id, HttpRequest http, State s) =>
+        {
+            Account? acc;
+            lock (s)
+            {
+                if (!s.PairSessions.TryGetValue(id, out var ps) || ps.ExpiresAt < DateTime.UtcNow)
+                {
+                    s.PairSessions.Remove(id);
+                    return Results.Problem("Сессия истекла", statusCode: 404);
+                }
+                if (ps.ConfirmedBy == null)
+                    return Results.Accepted(null, new { Status = "pending" });
+                s.PairSessions.Remove(id);
+                acc = s.Accounts[ps.ConfirmedBy];
+            }
+            return Results.Ok(s.SignIn(acc, http));
+        });
+
+        app.MapPost("/auth/email/login", (EmailLoginRequest req, HttpRequest http, State s) =>
+        {
+            if (string.IsNullOrWhiteSpace(req.Email) || string.IsNullOrEmpty(req.Password))
+                return Results.Problem("Укажите почту и пароль", statusCode: 422);
+            Account? acc;
+            lock (s) acc = s.Accounts.GetValueOrDefault(req.Email.Trim());
+            if (acc == null) return Results.Problem("Аккаунт не найден", statusCode: 404);
+            if (acc.Password != req.Password) return Results.Problem("Неверная почта или пароль", statusCode: 401);
+            if (!acc.Verified) return Results.Problem("Подтвердите почту кодом из письма", statusCode: 403);
+            return Results.Ok(s.SignIn(acc, http));
+        });
+
+        app.MapPost("/auth/email/register", (RegisterRequest req, State s) =>
+        {
+            var email = req.Email?.Trim() ?? "";
+            if (!Regex.IsMatch(email, @".+@.+\..+") || (req.Password?.Length ?? 0) < 8)
+                return Results.Problem("Проверьте почту и пароль (не короче 8 символов)", statusCode: 422);
+            lock (s)
+            {
+                if (req.CaptchaToken == null || !s.CaptchaTokens.Remove(req.CaptchaToken))
+                    return Results.Problem("Проверка «я не робот» не пройдена", statusCode: 400);
+                if (s.Accounts.ContainsKey(email))
+                    return Results.Problem("Эта почта уже занята", statusCode: 409);
+                s.Accounts[email] = new Account { Email = email, Password = req.Password!, DisplayName = req.DisplayName ?? "", Verified = false };
+            }
+            s.Mail(email, s.VerifyCodes, "код подтверждения почты");
+            return Results.Ok(new { Email = email, Verified = false });
+        });
+
+        app.MapPost("/auth/email/verify", (EmailCodeRequest req, HttpRequest http, State s) =>
+        {
+            Account? acc = null;
+            lock (s)
+            {
+                if (s.VerifyCodes.TryGetValue(req.Email ?? "", out var code) && code == req.Code)
+                {
+                    s.VerifyCodes.Remove(req.Email!);
+                    acc = s.Accounts[req.Email!];
+                    acc.Verified = true;
+                }
+            }
+            return acc == null ? Results.Problem("Код не подошёл или устарел", statusCode: 400) : Results.Ok(s.SignIn(acc, http));
+        });
+
+        app.MapPost("/auth/email/resend", (EmailCodeRequest req, State s) =>
+        {
+            bool waiting;
+            lock (s) waiting = s.Accounts.TryGetValue(req.Email ?? "", out var acc) && !acc.Verified;
+            if (waiting) s.Mail(req.Email!, s.VerifyCodes, "код подтверждения почты");
+            return Results.Ok(new { });
+        });
+
+        // The reply is the same whether the address is registered or not.
+        app.MapPost("/auth/email/code", (EmailCodeRequest req, State s) =>
+        {
+            bool known;
+            lock (s) known = s.Accounts.TryGetValue(req.Email ?? "", out var acc) && acc.Verified;
+            if (known) s.Mail(req.Email!, s.LoginCodes, "код для входа");
+            return Results.Ok(new { });
+        });
+
+        app.MapPost("/auth/email/code/login", (EmailCodeRequest req, HttpRequest http, State s) =>
+        {
+            Account? acc = null;
+            lock (s)
+            {
+                if (s.LoginCodes.TryGetValue(req.Email ?? "", out var code) && code == req.Code)
+                {
+                    s.LoginCodes.Remove(req.Email!);
+                    acc = s.Accounts[req.Email!];
+                }
+            }
+            return acc == null ? Results.Problem("Код не подошёл или устарел", statusCode: 400) : Results.Ok(s.SignIn(acc, http));
+        });
+
+        // Unpaid: the trial is never granted here; only the control route grants a subscription.
+        app.MapPost("/subscription/trial", (HttpRequest http, State s) =>
+            s.Authorize(http) == null
+                ? Results.Unauthorized()
+                : Results.Problem("Пробный период на стенде не выдаётся", statusCode: 403));
     }
 }
