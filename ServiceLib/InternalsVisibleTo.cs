@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+// The tests load a fresh AppManager / settings from the data folder to check that state survives a restart.
+[assembly: InternalsVisibleTo("ServiceLib.Tests")]
