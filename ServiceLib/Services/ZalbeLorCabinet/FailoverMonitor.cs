@@ -59,7 +59,7 @@ public static class FailoverMonitor
     public static async Task<long> DisplayPingAsync(string host, int port, int timeoutMs)
     {
         lock (Gate)
-            if (_watch != null && VpnModeSettings.IsFullTunnel && !string.Equals(host, _watchedAddress, StringComparison.OrdinalIgnoreCase))
+            if (_watchedAddress != null && VpnModeSettings.IsFullTunnel && !string.Equals(host, _watchedAddress, StringComparison.OrdinalIgnoreCase))
                 return -2;
         var clock = Stopwatch.StartNew();
         try
