@@ -1,4 +1,5 @@
 using System.Windows;
+using ServiceLib.Handler;
 using ServiceLib.Manager;
 using v2rayN.Views;
 
@@ -52,8 +53,8 @@ public partial class App : Application
         }
 
         var main = new MidnightMainWindow();
-        // "--tray" is the argument the Windows autostart entry passes: start hidden in the tray.
-        if (e.Args.Contains("--tray"))
+        // The Windows autostart entry passes this argument: start hidden in the tray.
+        if (e.Args.Contains(AutoStartupHandler.StartInTrayArg))
             main.StartInTray();
         MainWindow = main;
         // Shutdown stays explicit through sign-in (closing the login dialog must not end the app
