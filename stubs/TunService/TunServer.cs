@@ -41,10 +41,11 @@ public sealed class TunServer : IAsyncDisposable
 
     private async Task AcceptLoopAsync()
     {
-        while (!_cts.IsCancellationRequested)
+        // The next instance is made before the connected one is handed off, so the pipe never
+        // goes without a listener between two clients.
+        var pipe = NewInstance();
+        while (true)
         {
-            var pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             try
             {
                 await pipe.WaitForConnectionAsync(_cts.Token);
@@ -54,9 +55,14 @@ public sealed class TunServer : IAsyncDisposable
                 await pipe.DisposeAsync();
                 return;
             }
-            _ = ServeAsync(pipe);
+            var connected = pipe;
+            pipe = NewInstance();
+            _ = ServeAsync(connected);
         }
     }
+
+    private NamedPipeServerStream NewInstance() => new(PipeName, PipeDirection.InOut,
+        NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     private async Task ServeAsync(NamedPipeServerStream pipe)
     {
