@@ -1,4 +1,8 @@
 using System.Text.Json.Nodes;
+using ServiceLib.Common;
+using ServiceLib.Enums;
+using ServiceLib.Handler;
+using ServiceLib.Manager;
 using ServiceLib.Services.ZalbeLorCabinet;
 
 namespace ServiceLib.Tests;
@@ -49,6 +53,33 @@ public class ServicesTests
         Assert.Equal("start_failed", sent.GetProperty("code").GetString());
         Assert.Equal("Нидерланды", sent.GetProperty("server").GetString());
         Assert.DoesNotContain("start_failed", File.ReadAllText(Path.Combine(TestEnv.DataDir, "error-reports.json")));
+    }
+
+    [Fact]
+    public async Task DiagnosticsNameModeServerCoreTunnelCabinetAndLog()
+    {
+        _ = TestEnv.Cabinet;
+        Environment.SetEnvironmentVariable("TUN_PIPE", "zl-test-nobody");
+        var config = AppManager.Instance.Config;
+        await ConfigHandler.AddBatchServers(config, "vless://0b5c3a4e-1111-4222-8333-944455556666@diag.example.net:443?security=tls&type=tcp#Diag", "diag", false);
+        await ConfigHandler.SetDefaultServerIndex(config, (await AppManager.Instance.ProfileItems("diag"))![0].IndexId);
+        VpnModeSettings.Mode = EVpnMode.Tunnel;
+        Logging.SaveLog("diag-marker");
+        try
+        {
+            var text = await FcDiagnostics.CollectAsync();
+            Assert.Contains("Режим: полный туннель", text);
+            Assert.Contains("Сервер: Diag (diag.example.net:443)", text);
+            Assert.Contains($"Ядро: не слушает порт {config.Inbound[0].LocalPort}", text);
+            Assert.Contains("Туннель: служба не отвечает", text);
+            Assert.Contains("Кабинет: доступен", text);
+            Assert.EndsWith("diag-marker" + Environment.NewLine, text);
+        }
+        finally
+        {
+            VpnModeSettings.Mode = EVpnMode.Proxy;
+            await ConfigHandler.RemoveServersViaSubid(config, "diag", false);
+        }
     }
 
     [Fact]
