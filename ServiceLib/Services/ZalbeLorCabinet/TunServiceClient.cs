@@ -31,7 +31,8 @@ public sealed class TunServiceClient
     /// <summary>Running when the service answers; otherwise what Windows knows of it.</summary>
     public static ServiceState QueryState()
     {
-        if (SendAsync(new JsonObject { ["cmd"] = "status" }, 700).GetAwaiter().GetResult() != null)
+        // Off the caller's thread: the window asks from its UI thread.
+        if (Task.Run(() => SendAsync(new JsonObject { ["cmd"] = "status" }, 700)).GetAwaiter().GetResult() != null)
             return ServiceState.Running;
         if (!OperatingSystem.IsWindows())
             return ServiceState.NotInstalled;
@@ -53,7 +54,7 @@ public sealed class TunServiceClient
     /// <summary>The service answers; a stopped one is started first (the user is told).</summary>
     public async Task<bool> EnsureAvailableAsync(Action<string> notify)
     {
-        var state = QueryState();
+        var state = await Task.Run(QueryState);
         if (state == ServiceState.Running)
             return true;
         if (state == ServiceState.NotInstalled || !OperatingSystem.IsWindows())
