@@ -26,5 +26,8 @@ public class DeviceInfo
     public string Hwid { get; set; } = "";
     public string? DeviceModel { get; set; }
     public string? Platform { get; set; }
-    public DateTime? LastSeenAt { get; set; }
+    /// <summary>Local time (the cabinet sends UTC; the windows print it as is).</summary>
+    public DateTime? LastSeenAt { get => _lastSeenAt; set => _lastSeenAt = value?.ToLocalTime(); }
+
+    private DateTime? _lastSeenAt;
 }

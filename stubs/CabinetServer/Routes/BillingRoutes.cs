@@ -12,6 +12,9 @@ public static partial class Routes
 
     private static long Kopeks(decimal rubles) => (long)Math.Round(rubles * 100);
 
+    /// <summary>A tariff price less the account's active discount (a promo code or a claimed offer).</summary>
+    private static decimal Discounted(decimal rubles, Account acc) => Math.Round(rubles * (100 - acc.DiscountPercent) / 100m, 2);
+
     public static void MapBilling(this WebApplication app)
     {
         app.Services.GetRequiredService<State>().SeedBilling();
@@ -90,7 +93,17 @@ public static partial class Routes
         });
 
         app.MapGet("/billing/purchase-options", (HttpRequest http, State s) =>
-            s.Authorize(http) == null ? Results.Unauthorized() : Results.Ok(new { Tariffs = State.Tariffs }));
+        {
+            if (s.Authorize(http) is not { } acc) return Results.Unauthorized();
+            lock (s)
+                return Results.Ok(new
+                {
+                    Tariffs = State.Tariffs.Select(t => t with
+                    {
+                        Periods = t.Periods.Select(p => p with { PriceRubles = Discounted(p.PriceRubles, acc) }).ToArray()
+                    }).ToList()
+                });
+        });
 
         app.MapPost("/billing/purchase", (TariffPurchaseRequest req, HttpRequest http, State s) =>
         {
@@ -100,11 +113,15 @@ public static partial class Routes
             if (period == null) return Results.Problem("Тариф не найден", statusCode: 404);
             lock (s)
             {
-                if (acc.Balance < period.PriceRubles) return Results.Problem("Недостаточно средств", statusCode: 402);
-                acc.Balance -= period.PriceRubles;
+                var price = Discounted(period.PriceRubles, acc);
+                if (acc.Balance < price) return Results.Problem("Недостаточно средств", statusCode: 402);
+                acc.Balance -= price;
+                acc.SpentRubles += price;
+                acc.DiscountPercent = 0;
+                acc.DiscountSource = null;
                 var from = acc.SubscriptionUntil is { } u && u > DateTime.UtcNow ? u : DateTime.UtcNow;
                 acc.SubscriptionUntil = from.AddDays(period.Days);
-                s.AddTransaction(acc, "subscription_payment", -Kopeks(period.PriceRubles), $"{tariff!.Name}, {period.Label}");
+                s.AddTransaction(acc, "subscription_payment", -Kopeks(price), $"{tariff!.Name}, {period.Label}");
                 return Results.Ok(new { BalanceRubles = acc.Balance, ExpiresAt = acc.SubscriptionUntil });
             }
         });
