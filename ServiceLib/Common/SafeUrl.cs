@@ -2,14 +2,14 @@ using System.Diagnostics;
 
 namespace ServiceLib.Common;
 
-/// <summary>Opens a link with the shell, but only an https: or tg: one (or http: on this machine, where a local cabinet serves its pages).</summary>
+/// <summary>Opens a link with the shell, but only an https: or tg: one.</summary>
 public static class SafeUrl
 {
     /// <returns>false when the link is of another kind or the shell could not open it.</returns>
     public static bool Open(string url)
     {
         if (!Uri.TryCreate(url?.Trim(), UriKind.Absolute, out var uri)
-            || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != "tg" && !(uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback)))
+            || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != "tg"))
             return false;
         try
         {

@@ -50,12 +50,6 @@ public static partial class Routes
             return Results.Ok(new { PaymentId = id, PaymentUrl = $"{http.Scheme}://{http.Host}/pay/{id}", req.AmountKopeks });
         });
 
-        // The pages the payment and autopay links open: the provider and the bank are not here.
-        app.MapGet("/pay/{id}", (string id) =>
-            Results.Text("Платёж не проводится: это стенд. Баланс пополняет POST /control/credit.", "text/plain; charset=utf-8"));
-        app.MapGet("/autopay/bind/{id}", (string id) =>
-            Results.Text("Привязка не проводится: это стенд. Подтверждение банка — POST /control/autopay.", "text/plain; charset=utf-8"));
-
         app.MapGet("/billing/autopay", (HttpRequest http, State s) =>
         {
             if (s.Authorize(http) is not { } acc) return Results.Unauthorized();
