@@ -708,6 +708,7 @@ public partial class MidnightMainWindow : Window
     {
         // The whole file is rewritten on every save, so it always holds the full report so far.
         var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZalbeLor", "soak-tun.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var report = new StringBuilder();
         report.AppendLine($"Долгая проверка туннеля, {minutes} мин, старт {DateTime.Now:HH:mm:ss}");
 

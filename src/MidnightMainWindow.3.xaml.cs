@@ -736,13 +736,15 @@ namespace v2rayN.Views
                 else
                 {
                     // Cancelling login ends the whole application, because the main window is
-                    // already hidden.
+                    // already hidden. The flag keeps the closing handler from asking about the tray.
+                    _userRequestedExit = true;
                     Application.Current.Shutdown();
                 }
             }
             catch (Exception ex)
             {
                 Logging.SaveLog("Midnight.Logout", ex);
+                _userRequestedExit = true;
                 Application.Current.Shutdown();
             }
         }

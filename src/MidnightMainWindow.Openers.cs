@@ -8,7 +8,14 @@ namespace v2rayN.Views;
 /// </summary>
 public partial class MidnightMainWindow
 {
-    private void OnOpenAccountWindow(object sender, RoutedEventArgs e) => ShowOwned(() => new MidnightAccountWindow(), "Account");
+    private void OnOpenAccountWindow(object sender, RoutedEventArgs e) => ShowOwned(() =>
+    {
+        var w = new MidnightAccountWindow();
+        // Its logout drops the session, closes it and shuts the app down: this window then closes
+        // as on the tray's exit, without asking about the tray.
+        w.Closed += (_, _) => _userRequestedExit |= !new CabinetApi().IsLoggedIn;
+        return w;
+    }, "Account");
     private void OnOpenNotificationsSettings(object sender, RoutedEventArgs e) => ShowOwned(() => new NotificationsSettingsWindow(_api), "Notifications");
     private void OnOpenWheel(object sender, RoutedEventArgs e) => ShowOwned(() => new WheelWindow(_api), "Wheel");
     private void OnOpenPromoOffers(object sender, RoutedEventArgs e) => ShowOwned(() => new PromoOffersWindow(_api), "PromoOffers");

@@ -178,11 +178,13 @@ public partial class MidnightMainWindow : Window
         {
             // The wait is not one-shot, so the callback fires every time another launch signals
             // App.ProgramStarted. It runs on a thread-pool thread, so showing the window has to be
-            // marshalled to the Dispatcher.
-            ThreadPool.RegisterWaitForSingleObject(
+            // marshalled to the Dispatcher. It is removed on Closed, so after a re-login the
+            // signal reaches the new window, not the closed one.
+            var secondLaunchWait = ThreadPool.RegisterWaitForSingleObject(
                 App.ProgramStarted,
                 (_, _) => Dispatcher.BeginInvoke(ShowWindowFromTray),
                 null, Timeout.Infinite, false);
+            Closed += (_, _) => secondLaunchWait.Unregister(null);
         }
         catch (Exception ex)
         {
@@ -307,11 +309,11 @@ public partial class MidnightMainWindow : Window
             if (Environment.GetCommandLineArgs().Any(v => v == "--selftest-tun"))
                 _ = RunTunSelfTestAsync();
 
-            // ── --selftest-hold <id>: длительная проверка туннеля
-            // на выбранном сервере.
+            // ── --selftest-hold <минуты>: длительная проверка туннеля
+            // на выбранном сервере, N минут.
             string _shid = Environment.GetCommandLineArgs().SkipWhile(w => w != "--selftest-hold").Skip(1).FirstOrDefault();
-            // An id is used only when --selftest-hold is followed by an integer. A missing or
-            // non-numeric value skips the soak test.
+            // The test runs only when --selftest-hold is followed by an integer, the number of
+            // minutes. A missing or non-numeric value skips the soak test.
             if (_shid != null && int.TryParse(_shid, out int _hid))
                 _ = RunTunnelSoakTestAsync(_hid);
         };
