@@ -88,6 +88,8 @@ public class CabinetAuthTests
         await api.ResendVerifyCodeAsync(email);
         api.HandleAuthResponse(await api.VerifyEmailCodeAsync(email, await LastMailCodeAsync(email)));
         Assert.Equal(email, api.Email);
+        // The stand-in answers unpaid: the trial the window asks for next is refused.
+        Assert.Equal(403, (await Assert.ThrowsAsync<CabinetException>(() => api.ActivateTrialAsync())).StatusCode);
         api.HandleAuthResponse(await api.EmailLoginAsync(email, "password-1"));
         Assert.False((await api.GetSubscriptionInfoAsync()).HasSubscription);
     }
