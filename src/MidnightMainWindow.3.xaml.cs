@@ -43,8 +43,10 @@ namespace v2rayN.Views
                             await CoreManager.Instance.CoreStop();
                             await CoreManager.Instance.LoadCore(config);
                             // After failover, traffic goes through the system proxy, not the
-                            // tunnel. The flag is cleared so that Disconnect takes the proxy
-                            // branch and also stops FailoverMonitor.
+                            // tunnel: the tunnel is stopped and the flag cleared, so Disconnect
+                            // takes the proxy branch.
+                            if (_connectedViaTunnel)
+                                await TunServiceClient.Instance.StopAsync();
                             _connectedViaTunnel = false;
                             await TrySetSystemProxy(ESysProxyType.ForcedChange);
                             SetConnected();
@@ -213,10 +215,10 @@ namespace v2rayN.Views
         {
             try
             {
-                // The tunnel branch returns before FailoverMonitor.Stop. Only the proxy branch
-                // stops the monitor and clears the system proxy.
+                // Both branches stop the monitor; only the proxy branch clears the system proxy.
                 if (_connectedViaTunnel)
                 {
+                    FailoverMonitor.Stop();
                     await TunServiceClient.Instance.StopAsync();
                     _connectedViaTunnel = false;
                     // The order is tunnel first, then core, then any leftover core process. This

@@ -351,11 +351,12 @@ namespace v2rayN.Views
             if (_refreshingServers) return;     // второй раз — не запускаем: параллельный синк всё сорвёт
             _refreshingServers = true;
             ShowSrvStatus("Обновляю серверы…");
+            var updated = false;
             try
             {
-                // The refresh runs on the thread pool. The returned bool only chooses the status
-                // text; the list is reloaded either way.
-                var updated = await Task.Run(() => ZalbeLorStartupService.RefreshConfigsAsync(
+                // The refresh runs on the thread pool. The returned bool chooses the status text
+                // and whether the backup access is needed; the list is reloaded either way.
+                updated = await Task.Run(() => ZalbeLorStartupService.RefreshConfigsAsync(
                     AppManager.Instance.Config, _api, (_, _) => Task.CompletedTask));
                 await RefreshCurrentServer();
                 await LoadServersAsync();
@@ -376,7 +377,8 @@ namespace v2rayN.Views
 
             // кабинет не отдал наших серверов и список не скачался — подключаемся через резерв,
             // чтобы дотянуть обновлённый список
-            await TryEmergencyLoadAsync();
+            if (!updated)
+                await TryEmergencyLoadAsync();
         }
 
         private async void OnAutoConnectToggle(object sender, MouseButtonEventArgs e)

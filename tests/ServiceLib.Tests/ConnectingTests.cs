@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -52,6 +53,8 @@ public class ConnectingTests
             Assert.Equal(("direct", "field", false), ((string)rule["outboundTag"]!, (string)rule["type"]!, rule.ContainsKey("remarks")));
 
             Assert.True(await ListeningAsync(config.Inbound[0].LocalPort));
+            // The window's KillOrphanCoreAsync finds a left-over core by this name under the app folder.
+            Assert.Contains(Process.GetProcessesByName("xray"), p => p.MainModule?.FileName.StartsWith(Utils.StartupPath()) == true);
             using var tcp = new TcpClient();
             await tcp.ConnectAsync(IPAddress.Loopback, config.Inbound[0].LocalPort);
             var s = tcp.GetStream();
@@ -96,6 +99,31 @@ public class ConnectingTests
                 TestEnv.State.Tokens.Remove(token);
         Assert.False(await ZalbeLorStartupService.RefreshConfigsAsync(config, api, NoUpdate));
         Assert.Equal(3, (await AppManager.Instance.ProfileItems("zalbelor-cabinet-sub"))!.Count);
+    }
+
+    [Fact]
+    public async Task WhenTheCabinetCannotBeReachedTheEmergencyAccessTakesOver()
+    {
+        var config = AppManager.Instance.Config;
+        await ConfigHandler.AddBatchServers(config, string.Format(Reality, "de.example.net", 443, "DE"), "zalbelor-cabinet-sub", true);
+        var cabinet = TestEnv.Cabinet;
+        Environment.SetEnvironmentVariable("CABINET_URL", $"http://127.0.0.1:{TestEnv.FreePort()}/");
+        var api = new CabinetApi();
+        Environment.SetEnvironmentVariable("CABINET_URL", cabinet);
+        api.HandleAuthResponse(new AuthResponse { AccessToken = "kept" });
+
+        // The refresh fails without throwing and the own list stays: the window then decides on the backup.
+        Assert.False(await ZalbeLorStartupService.RefreshConfigsAsync(config, api, (_, _) => Task.CompletedTask));
+        Assert.Single((await AppManager.Instance.ProfileItems("zalbelor-cabinet-sub"))!);
+
+        // The window's backup: the built-in link under its own sub id, runnable by the core, removed afterwards.
+        Assert.Equal(1, await ConfigHandler.AddBatchServers(config, FcBeacon.EmergencyVless(), "fastconnect-emergency", false));
+        var emergency = (await AppManager.Instance.ProfileItems("fastconnect-emergency"))!.Single();
+        Assert.True((await CoreConfigContextBuilder.BuildAll(config, emergency)).Success);
+        await ConfigHandler.RemoveServersViaSubid(config, "fastconnect-emergency", false);
+        Assert.Empty((await AppManager.Instance.ProfileItems("fastconnect-emergency"))!);
+        Assert.Single((await AppManager.Instance.ProfileItems("zalbelor-cabinet-sub"))!);
+        api.Logout();
     }
 
     [Fact]
