@@ -161,6 +161,11 @@ public class ConnectingTests
             Assert.Equal(backup, await switched.Task.WaitAsync(TimeSpan.FromSeconds(10)));
             Assert.True(FailoverMonitor.FailedRecently(main));
             Assert.True(FailoverMonitor.MarksVersion > version);
+
+            // A disconnect stops the watch: in full-tunnel mode every server is pinged again.
+            FailoverMonitor.Stop();
+            VpnModeSettings.Mode = EVpnMode.Tunnel;
+            Assert.True(await FailoverMonitor.DisplayPingAsync("localhost", backupPort, 1000) > 0);
         }
         finally
         {
