@@ -263,11 +263,11 @@ public class WheelWindow : SimpleListWindow
             var prizeType = result.TryGetProperty("prize_type", out var pt) ? pt.GetString() ?? "" : "";
             int prizeValue = result.TryGetProperty("prize_value", out var pv) && pv.ValueKind == System.Text.Json.JsonValueKind.Number ? pv.GetInt32() : 0;
 
-            // The wheel always turns forward at least five full turns (1800°) before adding the
-            // server's rotation_degrees. For example, from a resting angle of 90 with
-            // rotation_degrees 45 it animates 90 → 1935 and stops at 1935 mod 360 = 135, so the
-            // final position is the previous angle plus rotation_degrees.
-            double target = _currentAngle + 1800 + targetRot; // минимум 5 оборотов
+            // The wheel always turns forward at least five full turns (1800°) and comes to rest
+            // at the server's rotation_degrees, the angle that puts the won sector under the
+            // pointer. For example, from a resting angle of 90 with rotation_degrees 45 it
+            // animates 90 → 2205 and stops at 2205 mod 360 = 45, whatever the previous angle.
+            double target = _currentAngle + 1800 + ((targetRot - _currentAngle) % 360 + 360) % 360; // минимум 5 оборотов
             var anim = new DoubleAnimation
             {
                 From = _currentAngle,
@@ -277,8 +277,8 @@ public class WheelWindow : SimpleListWindow
             };
             anim.Completed += async (_, _) =>
             {
-                // The stored angle is reduced mod 360 so the next spin's From stays small. 1935
-                // and 135 show the same angle, so the wheel does not jump visibly when the next
+                // The stored angle is reduced mod 360 so the next spin's From stays small. 2205
+                // and 45 show the same angle, so the wheel does not jump visibly when the next
                 // animation starts from it.
                 _currentAngle = target % 360;
                 _isSpinning = false;

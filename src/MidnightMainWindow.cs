@@ -170,7 +170,7 @@ public partial class MidnightMainWindow : Window
         try { AppManager.Instance.Config.TunModeItem.EnableTun = false; } catch { }
         // ToString(3) keeps major.minor.build, for example "1.4.2". A missing version shows "v?".
         lblVersion.Text = "v" + (Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "?");
-        abVersion.Text  = "FastConnect " + lblVersion.Text;
+        abVersion.Text  = "ZalbeLor " + lblVersion.Text;
 
         // Второй запуск PcFastConnect — не вторая копия, а этот же процесс,
         // снова открытый ярлыком/автозапуском.

@@ -39,13 +39,13 @@ public partial class State
 
     public List<Review> Reviews { get; } = new();
 
-    /// <summary>One review per account in this window.</summary>
-    public static readonly TimeSpan ReviewInterval = TimeSpan.FromDays(1);
+    /// <summary>One review per account a month (what the review dialog tells on 429).</summary>
+    public static readonly TimeSpan ReviewInterval = TimeSpan.FromDays(30);
 
     public List<FaqPage> FaqPages { get; } =
     [
         new("Как подключиться?", "<p>Войдите в аккаунт, выберите сервер и нажмите <b>Подключить</b>.</p>", 1),
-        new("Что делать, если не подключается?", "<ol><li>Смените сервер.</li><li>Включите режим полного туннеля.</li><li>Напишите в поддержку — приложите диагностику.</li></ol>", 2),
+        new("Что делать, если не подключается?", "<p>1. Смените сервер.<br>2. Включите режим полного туннеля.<br>3. Напишите в поддержку — приложите диагностику.</p>", 2),
         new("Как оплатить подписку?", "<p>Пополните баланс на вкладке <i>Пополнение</i> и выберите тариф.</p>", 3),
         new("Сколько устройств можно подключить?", "<p>Лимит устройств указан в тарифе; дополнительный слот можно докупить.</p>", 4)
     ];
@@ -63,7 +63,7 @@ public partial class State
         t1.Messages.Add(new("Дома через Wi-Fi не подключается, через мобильный интернет всё работает.", false, t1.CreatedAt));
         t1.Messages.Add(new("Попробуйте включить режим полного туннеля в настройках.", true, t1.CreatedAt.AddHours(2)));
         t1.Messages.Add(new("Помогло, спасибо!", false, t1.UpdatedAt));
-        var t2 = new Ticket { Id = 2, Email = DemoEmail, Title = "Вопрос по оплате", Status = "resolved", CreatedAt = DateTime.UtcNow.AddDays(-5), UpdatedAt = DateTime.UtcNow.AddDays(-4) };
+        var t2 = new Ticket { Id = 2, Email = DemoEmail, Title = "Вопрос по оплате", Status = "closed", CreatedAt = DateTime.UtcNow.AddDays(-5), UpdatedAt = DateTime.UtcNow.AddDays(-4) };
         t2.Messages.Add(new("Можно ли оплатить подписку на год?", false, t2.CreatedAt));
         t2.Messages.Add(new("Да, выберите тариф и период 12 месяцев.", true, t2.UpdatedAt));
         return [t1, t2];
