@@ -19,8 +19,8 @@ public partial class Account
     public int DiscountPercent { get; set; }
     public string? DiscountSource { get; set; }
 
-    /// <summary>What the account has paid for so far (loyalty tiers count it).</summary>
-    public decimal SpentRubles { get; set; }
+    /// <summary>What the account has paid for so far, its purchases in the history (loyalty tiers count it).</summary>
+    public decimal SpentRubles => Transactions.Where(t => t.AmountKopeks < 0).Sum(t => -t.AmountKopeks) / 100m;
 }
 
 public partial class State

@@ -85,7 +85,8 @@ public class CabinetPromoTests
     [Fact]
     public async Task LoyaltyTiersShowTheCurrentAndNextTier()
     {
-        var info = await NewAccount.SignIn().Api.GetLoyaltyTiersAsync();
+        var (api, email) = NewAccount.SignIn();
+        var info = await api.GetLoyaltyTiersAsync();
         Assert.Equal(0, info.CurrentSpentRubles);
         Assert.NotNull(info.Tiers);
         var current = Assert.Single(info.Tiers, t => t.IsCurrent);
@@ -95,5 +96,11 @@ public class CabinetPromoTests
         Assert.Equal(next.ThresholdRubles, info.NextTierThresholdRubles);
         Assert.False(next.IsAchieved);
         Assert.Contains(info.Tiers, t => t.ServerDiscountPercent > 0);
+
+        var tariff = (await api.GetPurchaseOptionsAsync()).Tariffs![0];
+        var period = tariff.Periods![0];
+        await TestEnv.ControlAsync("control/credit", new { email, amount = period.PriceRubles });
+        await api.PurchaseTariffAsync(tariff.Id, period.Days);
+        Assert.Equal(period.PriceRubles, (await api.GetLoyaltyTiersAsync()).CurrentSpentRubles);
     }
 }
