@@ -116,7 +116,6 @@ public static partial class Routes
                 var price = Discounted(period.PriceRubles, acc);
                 if (acc.Balance < price) return Results.Problem("Недостаточно средств", statusCode: 402);
                 acc.Balance -= price;
-                acc.SpentRubles += price;
                 acc.DiscountPercent = 0;
                 acc.DiscountSource = null;
                 var from = acc.SubscriptionUntil is { } u && u > DateTime.UtcNow ? u : DateTime.UtcNow;

@@ -32,7 +32,6 @@ public static partial class Routes
             {
                 if (acc.Balance < price) return Results.Problem("Недостаточно средств", statusCode: 402);
                 acc.Balance -= price;
-                acc.SpentRubles += price;
                 acc.DeviceLimit += req.Count;
                 s.AddTransaction(acc, "device_purchase", -Kopeks(price), $"Дополнительные устройства: {req.Count}");
                 return Results.Ok(new { acc.DeviceLimit, BalanceRubles = acc.Balance });
