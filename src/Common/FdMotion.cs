@@ -81,10 +81,8 @@ public static class FdMotion
         indicator.BeginAnimation(FrameworkElement.HeightProperty, new DoubleAnimation(target.ActualHeight, d) { EasingFunction = EaseOut });
     }
 
-    public static void SwapText(TextBlock tb, string text) => SwapText(tb, text, null);
-
     /// <summary>Sets the text and fades it in; a null foreground keeps the current colour.</summary>
-    public static void SwapText(TextBlock tb, string text, Brush? foreground)
+    public static void SwapText(TextBlock tb, string text, Brush? foreground = null)
     {
         if (foreground != null) tb.Foreground = foreground;
         if (tb.Text == text) return;
