@@ -20,11 +20,7 @@ public class FaqWindow : SimpleListWindow
         {
             try
             {
-                var json = await api.GetFaqPagesAsync();
-                var pages = json;
-                if (json.ValueKind == JsonValueKind.Object)
-                    foreach (var key in new[] { "items", "pages" })
-                        if (json.TryGetProperty(key, out var a) && a.ValueKind == JsonValueKind.Array) { pages = a; break; }
+                var pages = await api.GetFaqPagesAsync();
                 if (pages.ValueKind != JsonValueKind.Array || pages.GetArrayLength() == 0)
                 {
                     SetEmpty("Вопросов пока нет.");
