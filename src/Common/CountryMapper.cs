@@ -42,7 +42,8 @@ public static class CountryMapper
         new("in", "Индия", ["India"]),
     ];
 
-    public static (string? Country, string? second) Parse(string? remarks)
+    /// <summary>The country's code (the flag picture's name) and its Russian name; nulls when none is found.</summary>
+    public static (string? Country, string? Name) Parse(string? remarks)
     {
         if (string.IsNullOrWhiteSpace(remarks)) return (null, null);
         var hit = FromFlag(remarks) ?? FromName(remarks) ?? FromCode(remarks);
