@@ -17,11 +17,9 @@ public class PackIcon : Control
         nameof(Kind), typeof(PackIconKind), typeof(PackIcon),
         new FrameworkPropertyMetadata(PackIconKind.TrashCanOutline, FrameworkPropertyMetadataOptions.AffectsRender));
 
-    // Outlines in a 24×24 box.
-    private static readonly Dictionary<PackIconKind, Geometry> Shapes = new()
-    {
-        [PackIconKind.TrashCanOutline] = Freeze(Geometry.Parse("M4,7 H20 M9.5,7 V4.5 H14.5 V7 M6,7 L7,20 H17 L18,7 M10,11 V16 M14,11 V16")),
-    };
+    // The one kind's outline, in a 24×24 box.
+    private static readonly Geometry TrashCanOutline =
+        (Geometry)Geometry.Parse("M4,7 H20 M9.5,7 V4.5 H14.5 V7 M6,7 L7,20 H17 L18,7 M10,11 V16 M14,11 V16").GetAsFrozen();
 
     public PackIconKind Kind
     {
@@ -43,16 +41,10 @@ public class PackIcon : Control
 
     protected override void OnRender(DrawingContext dc)
     {
-        if (!Shapes.TryGetValue(Kind, out var shape) || ActualWidth <= 0 || ActualHeight <= 0) return;
+        if (ActualWidth <= 0 || ActualHeight <= 0) return;
         var scale = Math.Min(ActualWidth, ActualHeight) / 24;
         dc.PushTransform(new ScaleTransform(scale, scale));
-        dc.DrawGeometry(null, new Pen(Foreground, 2) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round }, shape);
+        dc.DrawGeometry(null, new Pen(Foreground, 2) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round }, TrashCanOutline);
         dc.Pop();
-    }
-
-    private static Geometry Freeze(Geometry g)
-    {
-        g.Freeze();
-        return g;
     }
 }
