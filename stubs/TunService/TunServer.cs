@@ -20,7 +20,6 @@ public sealed class TunState
 
     /// <summary>The running zapret strategy's name, or null.</summary>
     public string? Zapret { get; set; }
-    public string? ZapretArgs { get; set; }
 }
 
 public sealed class TunServer : IAsyncDisposable
@@ -117,15 +116,11 @@ public sealed class TunServer : IAsyncDisposable
                 var args = req["args"]?.GetValue<string>();
                 if (string.IsNullOrWhiteSpace(args))
                     return Fail("у способа обхода нет параметров");
-                lock (State)
-                {
-                    State.Zapret = req["name"]?.GetValue<string>() ?? "";
-                    State.ZapretArgs = args;
-                }
+                lock (State) State.Zapret = req["name"]?.GetValue<string>() ?? "";
                 Console.WriteLine($"TunService: zapret «{State.Zapret}»: {args}");
                 return Ok();
             case "zapret_stop":
-                lock (State) State.Zapret = State.ZapretArgs = null;
+                lock (State) State.Zapret = null;
                 return Ok();
             case "status":
                 return Ok();
@@ -141,7 +136,6 @@ public sealed class TunServer : IAsyncDisposable
             {
                 ["ok"] = true,
                 ["tunnel"] = State.TunnelUp,
-                ["port"] = State.Port,
                 ["zapret"] = State.Zapret
             };
     }
