@@ -1,6 +1,6 @@
 namespace CabinetServer;
 
-/// <summary>One account of the stand-in; each Routes/*.cs part adds the fields of its topic.</summary>
+/// <summary>One account of the stand-in; each State.&lt;Topic&gt;.cs part adds the fields of its topic.</summary>
 public partial class Account
 {
     public required string Email { get; set; }
@@ -14,7 +14,7 @@ public partial class Account
     public DateTime? SubscriptionUntil { get; set; }
 }
 
-/// <summary>The stand-in's in-memory state; each Routes/*.cs part adds its topic. Lock on it to change it.</summary>
+/// <summary>The stand-in's in-memory state; each State.&lt;Topic&gt;.cs part adds its topic. Lock on it to change it.</summary>
 public partial class State
 {
     public const string DemoEmail = "demo@example.com";

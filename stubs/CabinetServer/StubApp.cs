@@ -26,3 +26,10 @@ public static class StubApp
         return app;
     }
 }
+
+/// <summary>The routes, one file per topic under Routes/.</summary>
+public static partial class Routes
+{
+    /// <summary>A non-success reply with the user's text under "detail" (what CabinetErrorText shows).</summary>
+    private static IResult Refusal(int status, string detail) => Results.Json(new { detail }, statusCode: status);
+}

@@ -36,7 +36,7 @@ public static partial class Routes
             {
                 acc = s.PairCodes.Remove(req.Code ?? "", out var email) ? s.Accounts.GetValueOrDefault(email) : null;
             }
-            return acc == null ? Results.Problem("Код неверный или устарел", statusCode: 404) : Results.Ok(s.SignIn(acc, http));
+            return acc == null ? Refusal(404, "Код неверный или устарел") : Results.Ok(s.SignIn(acc, http));
         });
 
         app.MapPost("/auth/pair-sessions", (State s) =>
@@ -54,7 +54,7 @@ public static partial class Routes
                 if (!s.PairSessions.TryGetValue(id, out var ps) || ps.ExpiresAt < DateTime.UtcNow)
                 {
                     s.PairSessions.Remove(id);
-                    return Results.Problem("Сессия истекла", statusCode: 404);
+                    return Refusal(404, "Сессия истекла");
                 }
                 if (ps.ConfirmedBy == null)
                     return Results.Accepted(null, new { Status = "pending" });
@@ -67,12 +67,12 @@ public static partial class Routes
         app.MapPost("/auth/email/login", (EmailLoginRequest req, HttpRequest http, State s) =>
         {
             if (string.IsNullOrWhiteSpace(req.Email) || string.IsNullOrEmpty(req.Password))
-                return Results.Problem("Укажите почту и пароль", statusCode: 422);
+                return Refusal(422, "Укажите почту и пароль");
             Account? acc;
             lock (s) acc = s.Accounts.GetValueOrDefault(req.Email.Trim());
-            if (acc == null) return Results.Problem("Аккаунт не найден", statusCode: 404);
-            if (acc.Password != req.Password) return Results.Problem("Неверная почта или пароль", statusCode: 401);
-            if (!acc.Verified) return Results.Problem("Подтвердите почту кодом из письма", statusCode: 403);
+            if (acc == null) return Refusal(404, "Аккаунт не найден");
+            if (acc.Password != req.Password) return Refusal(401, "Неверная почта или пароль");
+            if (!acc.Verified) return Refusal(403, "Подтвердите почту кодом из письма");
             return Results.Ok(s.SignIn(acc, http));
         });
 
@@ -80,13 +80,13 @@ public static partial class Routes
         {
             var email = req.Email?.Trim() ?? "";
             if (!Regex.IsMatch(email, @".+@.+\..+") || (req.Password?.Length ?? 0) < 8)
-                return Results.Problem("Проверьте почту и пароль (не короче 8 символов)", statusCode: 422);
+                return Refusal(422, "Проверьте почту и пароль (не короче 8 символов)");
             lock (s)
             {
                 if (req.CaptchaToken == null || !s.CaptchaTokens.Remove(req.CaptchaToken))
-                    return Results.Problem("Проверка «я не робот» не пройдена", statusCode: 400);
+                    return Refusal(400, "Проверка «я не робот» не пройдена");
                 if (s.Accounts.ContainsKey(email))
-                    return Results.Problem("Эта почта уже занята", statusCode: 409);
+                    return Refusal(409, "Эта почта уже занята");
                 s.Accounts[email] = new Account { Email = email, Password = req.Password!, DisplayName = req.DisplayName ?? "", Verified = false };
             }
             s.Mail(email, s.VerifyCodes, "код подтверждения почты");
@@ -105,7 +105,7 @@ public static partial class Routes
                     acc.Verified = true;
                 }
             }
-            return acc == null ? Results.Problem("Код не подошёл или устарел", statusCode: 400) : Results.Ok(s.SignIn(acc, http));
+            return acc == null ? Refusal(400, "Код не подошёл или устарел") : Results.Ok(s.SignIn(acc, http));
         });
 
         app.MapPost("/auth/email/resend", (EmailCodeRequest req, State s) =>
@@ -136,13 +136,13 @@ public static partial class Routes
                     acc = s.Accounts[req.Email!];
                 }
             }
-            return acc == null ? Results.Problem("Код не подошёл или устарел", statusCode: 400) : Results.Ok(s.SignIn(acc, http));
+            return acc == null ? Refusal(400, "Код не подошёл или устарел") : Results.Ok(s.SignIn(acc, http));
         });
 
         // Unpaid: the trial is never granted here; only the control route grants a subscription.
         app.MapPost("/subscription/trial", (HttpRequest http, State s) =>
             s.Authorize(http) == null
                 ? Results.Unauthorized()
-                : Results.Problem("Пробный период на стенде не выдаётся", statusCode: 403));
+                : Refusal(403, "Пробный период на стенде не выдаётся"));
     }
 }

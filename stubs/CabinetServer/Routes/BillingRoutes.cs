@@ -43,9 +43,9 @@ public static partial class Routes
         {
             if (s.Authorize(http) == null) return Results.Unauthorized();
             var m = Array.Find(State.PaymentMethods, x => x.Id == req.PaymentMethod && x.IsAvailable);
-            if (m == null) return Results.Problem("Способ оплаты недоступен", statusCode: 422);
+            if (m == null) return Refusal(422, "Способ оплаты недоступен");
             if (req.AmountKopeks < m.MinAmountKopeks)
-                return Results.Problem($"Минимальная сумма — {m.MinAmountKopeks / 100} ₽", statusCode: 422);
+                return Refusal(422, $"Минимальная сумма — {m.MinAmountKopeks / 100} ₽");
             var id = Guid.NewGuid().ToString("N");
             return Results.Ok(new { PaymentId = id, PaymentUrl = $"{http.Scheme}://{http.Host}/pay/{id}", req.AmountKopeks });
         });
@@ -69,7 +69,7 @@ public static partial class Routes
         {
             if (s.Authorize(http) is not { } acc) return Results.Unauthorized();
             if (req.ConsentVersion != State.AutopayConsentVersion)
-                return Results.Problem("Примите действующие условия автопродления", statusCode: 422);
+                return Refusal(422, "Примите действующие условия автопродления");
             lock (s) acc.AutopayPending = true;
             return Results.Ok(new { RedirectUrl = $"{http.Scheme}://{http.Host}/autopay/bind/{Guid.NewGuid():N}" });
         });
@@ -110,11 +110,11 @@ public static partial class Routes
             if (s.Authorize(http) is not { } acc) return Results.Unauthorized();
             var tariff = Array.Find(State.Tariffs, t => t.Id == req.TariffId);
             var period = tariff == null ? null : Array.Find(tariff.Periods, p => p.Days == req.PeriodDays);
-            if (period == null) return Results.Problem("Тариф не найден", statusCode: 404);
+            if (period == null) return Refusal(404, "Тариф не найден");
             lock (s)
             {
                 var price = Discounted(period.PriceRubles, acc);
-                if (acc.Balance < price) return Results.Problem("Недостаточно средств", statusCode: 402);
+                if (acc.Balance < price) return Refusal(402, "Недостаточно средств");
                 acc.Balance -= price;
                 acc.DiscountPercent = 0;
                 acc.DiscountSource = null;
@@ -135,7 +135,7 @@ public static partial class Routes
         {
             if (s.Authorize(http) is not { } acc) return Results.Unauthorized();
             lock (s)
-                return acc.Cards.RemoveAll(c => c.Id == id) > 0 ? Results.Ok(new { }) : Results.Problem("Карта не найдена", statusCode: 404);
+                return acc.Cards.RemoveAll(c => c.Id == id) > 0 ? Results.Ok(new { }) : Refusal(404, "Карта не найдена");
         });
     }
 }

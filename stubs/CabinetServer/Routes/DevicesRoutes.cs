@@ -26,11 +26,11 @@ public static partial class Routes
         app.MapPost("/devices/purchase", (DevicePurchaseRequest req, HttpRequest http, State s) =>
         {
             if (s.Authorize(http) is not { } acc) return Results.Unauthorized();
-            if (req.Count < 1) return Results.Problem("Укажите число устройств", statusCode: 422);
+            if (req.Count < 1) return Refusal(422, "Укажите число устройств");
             var price = req.Count * State.DeviceSlotKopeks / 100m;
             lock (s)
             {
-                if (acc.Balance < price) return Results.Problem("Недостаточно средств", statusCode: 402);
+                if (acc.Balance < price) return Refusal(402, "Недостаточно средств");
                 acc.Balance -= price;
                 acc.DeviceLimit += req.Count;
                 s.AddTransaction(acc, "device_purchase", -Kopeks(price), $"Дополнительные устройства: {req.Count}");
@@ -41,10 +41,10 @@ public static partial class Routes
         app.MapPatch("/devices/{hwid}", (string hwid, DeviceRenameRequest req, HttpRequest http, State s) =>
         {
             if (s.Authorize(http) is not { } acc) return Results.Unauthorized();
-            if (string.IsNullOrWhiteSpace(req.Name)) return Results.Problem("Укажите имя", statusCode: 422);
+            if (string.IsNullOrWhiteSpace(req.Name)) return Refusal(422, "Укажите имя");
             lock (s)
             {
-                if (acc.Devices.Find(d => d.Hwid == hwid) is not { } dev) return Results.Problem("Устройство не найдено", statusCode: 404);
+                if (acc.Devices.Find(d => d.Hwid == hwid) is not { } dev) return Refusal(404, "Устройство не найдено");
                 dev.DeviceModel = req.Name.Trim();
                 return Results.Ok(dev);
             }
@@ -54,7 +54,7 @@ public static partial class Routes
         {
             if (s.Authorize(http) is not { } acc) return Results.Unauthorized();
             lock (s)
-                return acc.Devices.RemoveAll(d => d.Hwid == hwid) > 0 ? Results.Ok(new { }) : Results.Problem("Устройство не найдено", statusCode: 404);
+                return acc.Devices.RemoveAll(d => d.Hwid == hwid) > 0 ? Results.Ok(new { }) : Refusal(404, "Устройство не найдено");
         });
     }
 }

@@ -115,7 +115,4 @@ public static partial class Routes
             }
         });
     }
-
-    /// <summary>A non-success reply with the user's text under "detail" (what CabinetErrorText shows).</summary>
-    private static IResult Refusal(int status, string detail) => Results.Json(new { detail }, statusCode: status);
 }

@@ -3,6 +3,7 @@ using System.Text;
 
 namespace CabinetServer;
 
+/// <summary>The account's server subscription (the list of vless links the app imports).</summary>
 public static partial class Routes
 {
     /// <summary>The servers the stand-in hands out: names as the cabinet writes them.</summary>
