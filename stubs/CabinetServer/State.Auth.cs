@@ -40,7 +40,7 @@ public partial class State
     public static string NewCode() => RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
 
     /// <summary>"Sends" a letter with a code: keeps it for the control route and prints it on the console.</summary>
-    public string Mail(string email, Dictionary<string, string> codes, string subject)
+    public void Mail(string email, Dictionary<string, string> codes, string subject)
     {
         var code = NewCode();
         lock (this)
@@ -49,7 +49,6 @@ public partial class State
             LastMailCode[email] = code;
         }
         Console.WriteLine($"[mail] {email}: {subject}: {code}");
-        return code;
     }
 
     /// <summary>Signs the account in from the requesting device: lists the device and issues a token.</summary>
