@@ -6,7 +6,8 @@ namespace CabinetServer;
 /// with captcha and e-mailed code, code by e-mail. Letters are printed on the console (see the control routes).</summary>
 public static partial class Routes
 {
-    public record PairCodeRequest(string Code);
+    /// <summary>A body with one code: the bot's pair code or a promo code.</summary>
+    public record CodeRequest(string Code);
 
     public record EmailLoginRequest(string Email, string Password);
 
@@ -29,7 +30,7 @@ public static partial class Routes
                 """, "text/html; charset=utf-8");
         });
 
-        app.MapPost("/auth/pair-code", (PairCodeRequest req, HttpRequest http, State s) =>
+        app.MapPost("/auth/pair-code", (CodeRequest req, HttpRequest http, State s) =>
         {
             Account? acc;
             lock (s)

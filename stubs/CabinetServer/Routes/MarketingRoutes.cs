@@ -6,11 +6,9 @@ namespace CabinetServer;
 /// <summary>Promo codes, personal offers, the active discount, loyalty tiers and the referral programme.</summary>
 public static partial class Routes
 {
-    public record PromoApplyRequest(string Code);
-
     public static void MapMarketing(this WebApplication app)
     {
-        app.MapPost("/api/promo/apply", (PromoApplyRequest req, HttpRequest http, State s) =>
+        app.MapPost("/api/promo/apply", (CodeRequest req, HttpRequest http, State s) =>
         {
             if (s.Authorize(http) is not { } acc) return Results.Unauthorized();
             var code = (req.Code ?? "").Trim();
