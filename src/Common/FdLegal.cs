@@ -3,18 +3,12 @@ using System.Windows;
 namespace v2rayN.Common;
 
 /// <summary>
-/// Legal documents of the about tab: the element Tag ("public-offer", "privacy-policy", "rules",
-/// or the short "offer", "privacy", "terms") gives the cabinet slug and the window title.
+/// Legal documents of the about tab: the element Tag ("public-offer", "privacy-policy" or "rules")
+/// is the cabinet slug and gives the window title.
 /// </summary>
 public static class FdLegal
 {
-    public static string DocType(string? tag) => (tag ?? "").Trim().ToLowerInvariant() switch
-    {
-        "offer" or "public-offer" => "public-offer",
-        "privacy" or "privacy-policy" => "privacy-policy",
-        "terms" or "rules" => "rules",
-        var other => other,
-    };
+    public static string DocType(string? tag) => (tag ?? "").Trim().ToLowerInvariant();
 
     public static string DocTitle(string? tag) => DocType(tag) switch
     {
