@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace ServiceLib.Common;
 
 public static class Utils
@@ -22,4 +24,28 @@ public static class Utils
     }
 
     public static string DataPath(string file) => Path.Combine(DataDir(), file);
+
+    /// <summary>A JSON file of the data folder; default when it is missing or can't be read (the failure is logged).</summary>
+    internal static T? LoadJson<T>(string file, JsonSerializerOptions? options = null)
+    {
+        try
+        {
+            var path = DataPath(file);
+            if (File.Exists(path))
+                return JsonSerializer.Deserialize<T>(File.ReadAllText(path), options);
+        }
+        catch (Exception ex)
+        {
+            Logging.SaveLog($"LoadJson {file}", ex);
+        }
+        return default;
+    }
+
+    /// <summary>Stores the value as a JSON file of the data folder; the old file gives way only to a complete new one.</summary>
+    internal static void SaveJson<T>(string file, T value, JsonSerializerOptions? options = null)
+    {
+        var path = DataPath(file);
+        File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(value, options));
+        File.Move(path + ".tmp", path, true);
+    }
 }

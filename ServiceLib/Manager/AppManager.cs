@@ -22,10 +22,10 @@ public sealed class AppManager
     /// <summary>Loads the stored config and profiles; defaults when there are none.</summary>
     internal AppManager()
     {
-        Config = Load<Config>(ConfigFile) ?? new Config();
+        Config = Utils.LoadJson<Config>(ConfigFile, Json) ?? new Config();
         if (Config.Inbound.Count == 0)
             Config.Inbound.Add(new InItem());
-        _profiles = Load<List<ProfileItem>>(ProfilesFile) ?? [];
+        _profiles = Utils.LoadJson<List<ProfileItem>>(ProfilesFile, Json) ?? [];
     }
 
     public Config Config { get; }
@@ -33,7 +33,7 @@ public sealed class AppManager
     public Task SaveConfig(Config config)
     {
         lock (_gate)
-            Write(ConfigFile, config);
+            Utils.SaveJson(ConfigFile, config, Json);
         return Task.CompletedTask;
     }
 
@@ -65,29 +65,7 @@ public sealed class AppManager
                 if (at >= 0) _profiles[at] = item;
                 else _profiles.Add(item);
             }
-            Write(ProfilesFile, _profiles);
+            Utils.SaveJson(ProfilesFile, _profiles, Json);
         }
-    }
-
-    private static T? Load<T>(string file)
-    {
-        try
-        {
-            var path = Utils.DataPath(file);
-            if (File.Exists(path))
-                return JsonSerializer.Deserialize<T>(File.ReadAllText(path), Json);
-        }
-        catch (Exception ex)
-        {
-            Logging.SaveLog($"AppManager.Load {file}", ex);
-        }
-        return default;
-    }
-
-    private static void Write<T>(string file, T value)
-    {
-        var path = Utils.DataPath(file);
-        File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(value, Json));
-        File.Move(path + ".tmp", path, true);
     }
 }

@@ -20,7 +20,7 @@ public partial class CabinetApi
         DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
     };
 
-    private static readonly string SessionFile = "session.json";
+    private const string SessionFile = "session.json";
     private readonly HttpClient _http;
     private SessionData _session;
 
@@ -28,7 +28,7 @@ public partial class CabinetApi
     {
         _http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         BaseUrl = Utils.Setting("CABINET_URL", "https://cabinet.example/").TrimEnd('/') + "/";
-        _session = LoadSession();
+        _session = Utils.LoadJson<SessionData>(SessionFile, Json) ?? new SessionData();
     }
 
     /// <summary>The cabinet's address; the CABINET_URL setting overrides the production one.</summary>
@@ -50,7 +50,7 @@ public partial class CabinetApi
             Email = auth.Email,
             DisplayName = auth.DisplayName
         };
-        File.WriteAllText(Utils.DataPath(SessionFile), JsonSerializer.Serialize(_session, Json));
+        Utils.SaveJson(SessionFile, _session, Json);
     }
 
     public void Logout()
@@ -58,21 +58,6 @@ public partial class CabinetApi
         _session = new SessionData();
         try { File.Delete(Utils.DataPath(SessionFile)); }
         catch (Exception ex) { Logging.SaveLog("CabinetApi.Logout", ex); }
-    }
-
-    private static SessionData LoadSession()
-    {
-        try
-        {
-            var path = Utils.DataPath(SessionFile);
-            if (File.Exists(path))
-                return JsonSerializer.Deserialize<SessionData>(File.ReadAllText(path), Json) ?? new SessionData();
-        }
-        catch (Exception ex)
-        {
-            Logging.SaveLog("CabinetApi.LoadSession", ex);
-        }
-        return new SessionData();
     }
 
     /// <summary>Sends one request; a non-success reply throws <see cref="CabinetException"/>.</summary>

@@ -116,5 +116,5 @@ public static class FcErrorReporter
     }
 
     private static void Store(List<ErrorReport> reports)
-        => File.WriteAllText(Utils.DataPath(PendingFile), JsonSerializer.Serialize(reports, CabinetApi.Json));
+        => Utils.SaveJson(PendingFile, reports, CabinetApi.Json);
 }

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using ServiceLib.Common;
 using ServiceLib.Enums;
 
@@ -31,25 +30,12 @@ public static class VpnModeSettings
         lock (Gate)
         {
             change(_state);
-            try { System.IO.File.WriteAllText(Utils.DataPath(File), JsonSerializer.Serialize(_state)); }
+            try { Utils.SaveJson(File, _state); }
             catch (Exception ex) { Logging.SaveLog("VpnModeSettings.Save", ex); }
         }
     }
 
-    private static State Load()
-    {
-        try
-        {
-            var path = Utils.DataPath(File);
-            if (System.IO.File.Exists(path))
-                return JsonSerializer.Deserialize<State>(System.IO.File.ReadAllText(path)) ?? new State();
-        }
-        catch (Exception ex)
-        {
-            Logging.SaveLog("VpnModeSettings.Load", ex);
-        }
-        return new State();
-    }
+    private static State Load() => Utils.LoadJson<State>(File) ?? new State();
 
     private sealed class State
     {

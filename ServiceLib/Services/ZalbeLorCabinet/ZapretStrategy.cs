@@ -1,4 +1,3 @@
-using System.Text.Json;
 using ServiceLib.Common;
 
 namespace ServiceLib.Services.ZalbeLorCabinet;
@@ -12,7 +11,9 @@ public class ZapretStrategy
     /// <summary>The user's choice: the bypass is on. It survives a restart (zapret.json in the data folder).</summary>
     public static bool Enabled => Saved.Enabled;
 
-    internal static SavedState Saved { get; } = Load();
+    private const string FileName = "zapret.json";
+
+    internal static SavedState Saved { get; } = Utils.LoadJson<SavedState>(FileName, CabinetApi.Json) ?? new SavedState();
 
     internal sealed class SavedState
     {
@@ -21,27 +22,12 @@ public class ZapretStrategy
         public List<ZapretStrategy> Strategies { get; set; } = new();
     }
 
-    private static SavedState Load()
-    {
-        try
-        {
-            var path = Utils.DataPath("zapret.json");
-            if (File.Exists(path))
-                return JsonSerializer.Deserialize<SavedState>(File.ReadAllText(path), CabinetApi.Json) ?? new SavedState();
-        }
-        catch (Exception ex)
-        {
-            Logging.SaveLog("Zapret.Load", ex);
-        }
-        return new SavedState();
-    }
-
     internal static void Save()
     {
         try
         {
             lock (Saved)
-                File.WriteAllText(Utils.DataPath("zapret.json"), JsonSerializer.Serialize(Saved, CabinetApi.Json));
+                Utils.SaveJson(FileName, Saved, CabinetApi.Json);
         }
         catch (Exception ex)
         {
