@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 
 namespace ServiceLib.Common;
@@ -24,6 +26,32 @@ public static class Utils
     }
 
     public static string DataPath(string file) => Path.Combine(DataDir(), file);
+
+    /// <summary>A TCP port on 127.0.0.1 that is free right now.</summary>
+    internal static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>Something accepts connections on 127.0.0.1:<paramref name="port"/>.</summary>
+    internal static async Task<bool> ListensAsync(int port)
+    {
+        try
+        {
+            using var tcp = new TcpClient();
+            using var cts = new CancellationTokenSource(1500);
+            await tcp.ConnectAsync(IPAddress.Loopback, port, cts.Token);
+            return true;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
+    }
 
     /// <summary>A JSON file of the data folder; default when it is missing or can't be read (the failure is logged).</summary>
     internal static T? LoadJson<T>(string file, JsonSerializerOptions? options = null)

@@ -22,7 +22,7 @@ public class ConnectingTests
     public async Task CoreRunsTheBuiltConfigRelaysThroughTheInboundAndStops()
     {
         var config = AppManager.Instance.Config;
-        config.Inbound[0].LocalPort = TestEnv.FreePort();
+        config.Inbound[0].LocalPort = Utils.FreePort();
         await ConfigHandler.AddBatchServers(config, string.Format(Reality, "de.example.net", 443, "DE"), "sub-core", true);
         var profile = (await AppManager.Instance.ProfileItems("sub-core"))![0];
 
@@ -107,7 +107,7 @@ public class ConnectingTests
         var config = AppManager.Instance.Config;
         await ConfigHandler.AddBatchServers(config, string.Format(Reality, "de.example.net", 443, "DE"), "zalbelor-cabinet-sub", true);
         var cabinet = TestEnv.Cabinet;
-        Environment.SetEnvironmentVariable("CABINET_URL", $"http://127.0.0.1:{TestEnv.FreePort()}/");
+        Environment.SetEnvironmentVariable("CABINET_URL", $"http://127.0.0.1:{Utils.FreePort()}/");
         var api = new CabinetApi();
         Environment.SetEnvironmentVariable("CABINET_URL", cabinet);
         api.HandleAuthResponse(new AuthResponse { AccessToken = "kept" });
@@ -133,10 +133,10 @@ public class ConnectingTests
         Environment.SetEnvironmentVariable("FAILOVER_PROBE", $"127.0.0.1:{probePort}");
         Environment.SetEnvironmentVariable("FAILOVER_CHECK_MS", "150");
         var config = AppManager.Instance.Config;
-        config.Inbound[0].LocalPort = TestEnv.FreePort();
+        config.Inbound[0].LocalPort = Utils.FreePort();
         using var backupServer = Echo(out var backupPort);
         await ConfigHandler.AddBatchServers(config, string.Join("\n",
-            string.Format(Reality, "127.0.0.1", TestEnv.FreePort(), "main"),
+            string.Format(Reality, "127.0.0.1", Utils.FreePort(), "main"),
             string.Format(Reality, "localhost", backupPort, "backup")), "sub-fo", true);
         var (main, backup) = ((await AppManager.Instance.ProfileItems("sub-fo"))![0].IndexId, (await AppManager.Instance.ProfileItems("sub-fo"))![1].IndexId);
         config.IndexId = main;
@@ -218,7 +218,7 @@ public class ConnectingTests
     {
         for (var i = 0; i < 100; i++)
         {
-            if (await FailoverMonitor.DisplayPingAsync("127.0.0.1", port, 200) > 0)
+            if (await Utils.ListensAsync(port))
                 return true;
             await Task.Delay(100);
         }

@@ -36,7 +36,7 @@ public class ServicesTests
     {
         var cabinet = TestEnv.Cabinet;
         var before = TestEnv.State.ErrorReports.Count;
-        Environment.SetEnvironmentVariable("CABINET_URL", $"http://127.0.0.1:{TestEnv.FreePort()}/");
+        Environment.SetEnvironmentVariable("CABINET_URL", $"http://127.0.0.1:{Utils.FreePort()}/");
         try
         {
             FcErrorReporter.Report("tunnel", "start_failed", "ядро не слушает порт", "Нидерланды");
@@ -85,7 +85,7 @@ public class ServicesTests
     [Fact]
     public async Task UpdateCheckDownloadAndAuthenticity()
     {
-        Environment.SetEnvironmentVariable("UPDATE_URL", $"http://127.0.0.1:{TestEnv.FreePort()}/pc/");
+        Environment.SetEnvironmentVariable("UPDATE_URL", $"http://127.0.0.1:{Utils.FreePort()}/pc/");
         Assert.Equal(PcUpdateChecker.CheckOutcome.NetworkError, (await PcUpdateChecker.CheckDetailedAsync("1.0.0", true)).outcome);
 
         Environment.SetEnvironmentVariable("UPDATE_URL", TestEnv.Cabinet + "pc/");

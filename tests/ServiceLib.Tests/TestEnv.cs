@@ -1,10 +1,9 @@
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using CabinetServer;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using ServiceLib.Common;
 using ServiceLib.Services.ZalbeLorCabinet;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -27,7 +26,7 @@ internal static class TestEnv
 
     private static readonly Lazy<string> CabinetUrl = new(() =>
     {
-        var url = $"http://127.0.0.1:{FreePort()}/";
+        var url = $"http://127.0.0.1:{Utils.FreePort()}/";
         _app = StubApp.Build(url.TrimEnd('/'));
         _app.StartAsync().GetAwaiter().GetResult();
         Environment.SetEnvironmentVariable("CABINET_URL", url);
@@ -55,14 +54,5 @@ internal static class TestEnv
         using var http = new HttpClient();
         var resp = await http.PostAsJsonAsync(Cabinet + path.TrimStart('/'), body);
         resp.EnsureSuccessStatusCode();
-    }
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

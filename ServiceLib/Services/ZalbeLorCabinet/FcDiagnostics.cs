@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -26,28 +24,13 @@ public static class FcDiagnostics
         sb.AppendLine($"ОС: {RuntimeInformation.OSDescription} ({RuntimeInformation.OSArchitecture})");
         sb.AppendLine($"Режим: {(VpnModeSettings.IsFullTunnel ? "полный туннель" : "обычный (системный прокси)")}");
         sb.AppendLine($"Сервер: {(profile == null ? "не выбран" : $"{profile.Remarks} ({profile.Address}:{profile.Port})")}");
-        sb.AppendLine($"Ядро: {(await ListensAsync(port) ? "слушает" : "не слушает")} порт {port}");
+        sb.AppendLine($"Ядро: {(await Utils.ListensAsync(port) ? "слушает" : "не слушает")} порт {port}");
         sb.AppendLine($"Туннель: {(tunnel == null ? "служба не отвечает" : tunnel["tunnel"]?.GetValue<bool>() == true ? "работает" : "не поднят")}");
         sb.AppendLine($"Кабинет: {await CabinetReachAsync()}");
         sb.AppendLine($"Журнал (последние {LogLines} строк):");
         foreach (var line in LogTail())
             sb.AppendLine(line);
         return sb.ToString();
-    }
-
-    private static async Task<bool> ListensAsync(int port)
-    {
-        try
-        {
-            using var tcp = new TcpClient();
-            using var cts = new CancellationTokenSource(1500);
-            await tcp.ConnectAsync(IPAddress.Loopback, port, cts.Token);
-            return true;
-        }
-        catch (Exception)
-        {
-            return false;
-        }
     }
 
     /// <summary>Any HTTP answer counts as reachable.</summary>

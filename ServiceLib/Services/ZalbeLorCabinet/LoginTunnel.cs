@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using ServiceLib.Common;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
@@ -78,10 +77,10 @@ public static class LoginTunnel
             if (profile == null || !_enabled)
                 return;
 
-            var port = FreePort();
+            var port = Utils.FreePort();
             await CoreManager.Instance.LoadCore(new CoreConfigContext { Node = profile, LocalPort = port });
             _coreStarted = true;
-            for (var i = 0; i < 20 && !await ListensAsync(port); i++)
+            for (var i = 0; i < 20 && !await Utils.ListensAsync(port); i++)
                 await Task.Delay(250);
             if (_enabled)
             {
@@ -112,29 +111,6 @@ public static class LoginTunnel
         {
             return false;
         }
-    }
-
-    private static async Task<bool> ListensAsync(int port)
-    {
-        try
-        {
-            using var tcp = new TcpClient();
-            await tcp.ConnectAsync(IPAddress.Loopback, port);
-            return true;
-        }
-        catch (SocketException)
-        {
-            return false;
-        }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     /// <summary>
