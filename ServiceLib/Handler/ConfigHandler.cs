@@ -31,6 +31,14 @@ public static class ConfigHandler
     /// <returns>How many profiles were added.</returns>
     public static Task<int> AddBatchServers(Config config, string shareText, string subId, bool isSub)
     {
+        var items = ParseShareText(shareText, subId);
+        AppManager.Instance.UpdateProfiles(items, isSub ? subId : null);
+        return Task.FromResult(items.Count);
+    }
+
+    /// <summary>The profiles of the share text, as <see cref="AddBatchServers"/> imports them, without storing them.</summary>
+    internal static List<ProfileItem> ParseShareText(string shareText, string subId)
+    {
         var items = new List<ProfileItem>();
         foreach (var raw in DecodeSubscription(shareText ?? "").Split('\n'))
         {
@@ -49,8 +57,7 @@ public static class ConfigHandler
             if (items.All(i => i.IndexId != item.IndexId))
                 items.Add(item);
         }
-        AppManager.Instance.UpdateProfiles(items, isSub ? subId : null);
-        return Task.FromResult(items.Count);
+        return items;
     }
 
     /// <summary>Removes every profile of the sub id (there are no stored subscription entries to drop with <paramref name="isSub"/>).</summary>

@@ -69,11 +69,8 @@ public static class LoginTunnel
                 return;
 
             Logging.SaveLog("LoginTunnel: кабинет не отвечает напрямую — идём через резервный доступ");
-            // The link is parsed by the import and taken out again: the login's access is no server of the list.
-            var config = AppManager.Instance.Config;
-            await ConfigHandler.AddBatchServers(config, FcBeacon.EmergencyVless(), SubId, true);
-            var profile = (await AppManager.Instance.ProfileItems(SubId))?.FirstOrDefault();
-            await ConfigHandler.RemoveServersViaSubid(config, SubId, false);
+            // Parsed as the import parses it, but not stored: the login's access is no server of the list.
+            var profile = ConfigHandler.ParseShareText(FcBeacon.EmergencyVless(), SubId).FirstOrDefault();
             if (profile == null || !_enabled)
                 return;
 
