@@ -27,12 +27,15 @@ public partial class CabinetApi
     public CabinetApi(HttpClient? http = null)
     {
         _http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-        BaseUrl = Utils.Setting("CABINET_URL", "https://cabinet.example/").TrimEnd('/') + "/";
+        BaseUrl = ConfiguredBaseUrl();
         _session = Utils.LoadJson<SessionData>(SessionFile, Json) ?? new SessionData();
     }
 
     /// <summary>The cabinet's address; the CABINET_URL setting overrides the production one.</summary>
     public string BaseUrl { get; }
+
+    /// <summary>The address a new client takes, for those that only need the address.</summary>
+    internal static string ConfiguredBaseUrl() => Utils.Setting("CABINET_URL", "https://cabinet.example/").TrimEnd('/') + "/";
 
     public string? Email => _session.Email;
     public string? DisplayName => _session.DisplayName;

@@ -36,7 +36,7 @@ public static class FcDiagnostics
     /// <summary>Any HTTP answer counts as reachable.</summary>
     private static async Task<string> CabinetReachAsync()
     {
-        var url = new CabinetApi().BaseUrl;
+        var url = CabinetApi.ConfiguredBaseUrl();
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };

@@ -64,7 +64,7 @@ public static class LoginTunnel
         await Gate.WaitAsync();
         try
         {
-            var cabinet = new Uri(new CabinetApi().BaseUrl);
+            var cabinet = new Uri(CabinetApi.ConfiguredBaseUrl());
             if (!_enabled || _coreStarted || await AnswersAsync(cabinet))
                 return;
 
