@@ -25,7 +25,7 @@ public static class FcDiagnostics
         sb.AppendLine($"Режим: {(VpnModeSettings.IsFullTunnel ? "полный туннель" : "обычный (системный прокси)")}");
         sb.AppendLine($"Сервер: {(profile == null ? "не выбран" : $"{profile.Remarks} ({profile.Address}:{profile.Port})")}");
         sb.AppendLine($"Ядро: {(await Utils.ListensAsync(port) ? "слушает" : "не слушает")} порт {port}");
-        sb.AppendLine($"Туннель: {(tunnel == null ? "служба не отвечает" : tunnel["tunnel"]?.GetValue<bool>() == true ? "работает" : "не поднят")}");
+        sb.AppendLine($"Туннель: {(tunnel == null ? "служба не отвечает" : TunServiceClient.TunnelUp(tunnel) ? "работает" : "не поднят")}");
         sb.AppendLine($"Кабинет: {await CabinetReachAsync()}");
         sb.AppendLine($"Журнал (последние {LogLines} строк):");
         foreach (var line in LogTail())

@@ -32,7 +32,7 @@ public sealed class TunServiceClient
     public static ServiceState QueryState()
     {
         // Off the caller's thread: the window asks from its UI thread.
-        if (Task.Run(() => SendAsync(new JsonObject { ["cmd"] = "status" }, 700)).GetAwaiter().GetResult() != null)
+        if (Task.Run(() => StatusAsync(700)).GetAwaiter().GetResult() != null)
             return ServiceState.Running;
         if (!OperatingSystem.IsWindows())
             return ServiceState.NotInstalled;
@@ -75,7 +75,7 @@ public sealed class TunServiceClient
         for (var i = 0; i < 20; i++)
         {
             await Task.Delay(500);
-            if (await SendAsync(new JsonObject { ["cmd"] = "status" }, 700) != null)
+            if (await StatusAsync(700) != null)
                 return true;
         }
         return false;
@@ -85,42 +85,43 @@ public sealed class TunServiceClient
     public Task<bool> IsAvailableAsync() => Task.Run(() => QueryState() != ServiceState.NotInstalled);
 
     /// <summary>"" when the tunnel is up, else the error text.</summary>
-    public async Task<string> StartAsync(int corePort, List<string> endpoints)
+    public Task<string> StartAsync(int corePort, List<string> endpoints) => CommandAsync(new JsonObject
     {
-        var reply = await SendAsync(new JsonObject
-        {
-            ["cmd"] = "start",
-            ["port"] = corePort,
-            ["endpoints"] = new JsonArray(endpoints.Select(e => (JsonNode?)e).ToArray())
-        }, 15000);
-        if (reply == null)
-            return "служба туннеля не отвечает";
-        return reply["ok"]?.GetValue<bool>() == true ? "" : reply["error"]?.GetValue<string>() ?? "служба туннеля отказала";
-    }
+        ["cmd"] = "start",
+        ["port"] = corePort,
+        ["endpoints"] = new JsonArray(endpoints.Select(e => (JsonNode?)e).ToArray())
+    }, 15000, "служба туннеля не отвечает", "служба туннеля отказала");
 
     public Task StopAsync() => SendAsync(new JsonObject { ["cmd"] = "stop" }, 10000);
 
-    public async Task<bool> IsTunnelRunningAsync()
-        => (await SendAsync(new JsonObject { ["cmd"] = "status" }, 3000))?["tunnel"]?.GetValue<bool>() == true;
+    public async Task<bool> IsTunnelRunningAsync() => TunnelUp(await StatusAsync());
 
     /// <summary>Starts zapret in the service with the strategy's arguments; "" or the error text.</summary>
-    internal async Task<string> StartZapretAsync(ZapretStrategy strategy)
+    internal Task<string> StartZapretAsync(ZapretStrategy strategy) => CommandAsync(new JsonObject
     {
-        var reply = await SendAsync(new JsonObject
-        {
-            ["cmd"] = "zapret_start",
-            ["name"] = strategy.Name,
-            ["args"] = strategy.Args
-        }, 10000);
-        if (reply == null)
-            return "служба ZalbeLor не отвечает — переустановите приложение";
-        return reply["ok"]?.GetValue<bool>() == true ? "" : reply["error"]?.GetValue<string>() ?? "служба отказала";
-    }
+        ["cmd"] = "zapret_start",
+        ["name"] = strategy.Name,
+        ["args"] = strategy.Args
+    }, 10000, "служба ZalbeLor не отвечает — переустановите приложение", "служба отказала");
 
     public Task StopZapretAsync() => SendAsync(new JsonObject { ["cmd"] = "zapret_stop" }, 5000);
 
     /// <summary>The service's state: tunnel (bool), zapret (strategy name or null); null when it doesn't answer.</summary>
-    internal Task<JsonNode?> StatusAsync() => SendAsync(new JsonObject { ["cmd"] = "status" }, 3000);
+    internal Task<JsonNode?> StatusAsync() => StatusAsync(3000);
+
+    /// <summary>The status reply says the tunnel is up.</summary>
+    internal static bool TunnelUp(JsonNode? status) => status?["tunnel"]?.GetValue<bool>() == true;
+
+    private static Task<JsonNode?> StatusAsync(int timeoutMs) => SendAsync(new JsonObject { ["cmd"] = "status" }, timeoutMs);
+
+    /// <summary>A command the service answers with ok or an error: "" when it is done, else the text for the user.</summary>
+    private static async Task<string> CommandAsync(JsonObject request, int timeoutMs, string noAnswer, string refused)
+    {
+        var reply = await SendAsync(request, timeoutMs);
+        if (reply == null)
+            return noAnswer;
+        return reply["ok"]?.GetValue<bool>() == true ? "" : reply["error"]?.GetValue<string>() ?? refused;
+    }
 
     /// <summary>One request, one reply; null when the service can't be reached or fails to answer in time.</summary>
     private static async Task<JsonNode?> SendAsync(JsonObject request, int timeoutMs)

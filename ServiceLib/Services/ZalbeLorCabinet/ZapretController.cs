@@ -64,7 +64,7 @@ public static class ZapretController
         var status = await TunServiceClient.Instance.StatusAsync();
         if (status == null)
             return false;
-        if (status["tunnel"]?.GetValue<bool>() == true)
+        if (TunServiceClient.TunnelUp(status))
         {
             Note = PausedNote;
             return true;
@@ -102,7 +102,7 @@ public static class ZapretController
         if (strategy == null)
             return NoListText;
         var status = await TunServiceClient.Instance.StatusAsync();
-        var tunnel = status?["tunnel"]?.GetValue<bool>() == true;
+        var tunnel = TunServiceClient.TunnelUp(status);
         var error = tunnel ? "" : await TunServiceClient.Instance.StartZapretAsync(strategy);
         if (error.Length > 0)
             return error;
