@@ -25,7 +25,7 @@ public partial class CabinetApi
     public Task DisableAutopayAsync() => PostAsync("billing/autopay/disable");
 
     /// <summary>One page of operations: an object with the array under "items".</summary>
-    public Task<JsonElement> GetTransactionsAsync(int page = 1, int size = 50)
+    public Task<JsonElement> GetTransactionsAsync(int page, int size)
         => GetAsync($"billing/transactions?page={page}&size={size}");
 
     public Task<PurchaseOptions> GetPurchaseOptionsAsync() => GetAsync<PurchaseOptions>("billing/purchase-options");

@@ -95,10 +95,10 @@ public partial class CabinetApi
 
     internal Task<JsonElement> GetAsync(string path, CancellationToken ct = default) => SendAsync(HttpMethod.Get, path, null, ct);
 
-    internal Task<T> GetAsync<T>(string path, CancellationToken ct = default) => SendAsync<T>(HttpMethod.Get, path, null, ct);
+    internal Task<T> GetAsync<T>(string path) => SendAsync<T>(HttpMethod.Get, path);
 
-    internal Task<JsonElement> PostAsync(string path, object? body = null, CancellationToken ct = default)
-        => SendAsync(HttpMethod.Post, path, body ?? new { }, ct);
+    internal Task<JsonElement> PostAsync(string path, object? body = null)
+        => SendAsync(HttpMethod.Post, path, body ?? new { });
 
     internal Task<T> PostAsync<T>(string path, object? body = null, CancellationToken ct = default)
         => SendAsync<T>(HttpMethod.Post, path, body ?? new { }, ct);

@@ -17,7 +17,7 @@ public static class FcErrorReporter
     private static readonly object FileGate = new();
     private static readonly SemaphoreSlim FlushGate = new(1, 1);
 
-    public sealed class ErrorReport
+    private sealed class ErrorReport
     {
         public string Id { get; set; } = Guid.NewGuid().ToString("N");
         public string Area { get; set; } = "";
