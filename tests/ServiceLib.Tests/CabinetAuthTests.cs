@@ -8,13 +8,11 @@ namespace ServiceLib.Tests;
 
 public class CabinetAuthTests
 {
-    private static readonly HttpClient Http = new();
-
     private static async Task<string> ControlCodeAsync(string path, object body)
-        => (await (await Http.PostAsJsonAsync(TestEnv.Cabinet + path, body)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString()!;
+        => (await (await TestEnv.Http.PostAsJsonAsync(TestEnv.Cabinet + path, body)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString()!;
 
     private static async Task<string> LastMailCodeAsync(string email)
-        => (await Http.GetFromJsonAsync<JsonElement>(TestEnv.Cabinet + "control/last-code?email=" + Uri.EscapeDataString(email))).GetProperty("code").GetString()!;
+        => (await TestEnv.Http.GetFromJsonAsync<JsonElement>(TestEnv.Cabinet + "control/last-code?email=" + Uri.EscapeDataString(email))).GetProperty("code").GetString()!;
 
     private static CabinetApi SignedOut()
     {
@@ -72,7 +70,7 @@ public class CabinetAuthTests
     {
         var api = SignedOut();
         var email = $"new-{Guid.NewGuid():N}@example.com";
-        var page = await Http.GetStringAsync(TestEnv.Cabinet + "captcha");
+        var page = await TestEnv.Http.GetStringAsync(TestEnv.Cabinet + "captcha");
         var token = Regex.Match(page, @"chrome\.webview\.postMessage\('(\w+)'\)").Groups[1].Value;
 
         var noCaptcha = await Assert.ThrowsAsync<CabinetException>(() => api.EmailRegisterAsync("Пользователь", email, "password-1", null, "forged"));

@@ -5,19 +5,10 @@ namespace ServiceLib.Tests;
 
 public class CabinetBillingTests
 {
-    /// <summary>A signed-in account of its own: no subscription, zero balance.</summary>
-    private static (CabinetApi api, string email) FreshAccount()
-    {
-        var email = $"{Guid.NewGuid():N}@example.com";
-        var state = TestEnv.State;
-        lock (state) state.Accounts[email] = new CabinetServer.Account { Email = email, Password = "password-1" };
-        return (TestEnv.SignedIn(email), email);
-    }
-
     [Fact]
     public async Task AccountSummaryFollowsControlGrantAndCredit()
     {
-        var (api, email) = FreshAccount();
+        var (api, email) = NewAccount.SignIn();
         Assert.False((await api.GetSubscriptionInfoAsync()).HasSubscription);
         Assert.Equal(0m, (await api.GetBalanceAsync()).BalanceRubles);
 
@@ -33,7 +24,7 @@ public class CabinetBillingTests
     [Fact]
     public async Task TariffPurchaseNeedsBalance()
     {
-        var (api, email) = FreshAccount();
+        var (api, email) = NewAccount.SignIn();
         var tariff = (await api.GetPurchaseOptionsAsync()).Tariffs![0];
         var period = tariff.Periods![0];
         var unpaid = await Assert.ThrowsAsync<CabinetException>(() => api.PurchaseTariffAsync(tariff.Id, period.Days));
@@ -52,7 +43,7 @@ public class CabinetBillingTests
     [Fact]
     public async Task DeviceSlotNeedsBalance()
     {
-        var (api, email) = FreshAccount();
+        var (api, email) = NewAccount.SignIn();
         var price = await api.GetDevicePriceAsync(1);
         var unpaid = await Assert.ThrowsAsync<CabinetException>(() => api.PurchaseDevicesAsync(1));
         Assert.Equal(402, unpaid.StatusCode);
@@ -66,7 +57,7 @@ public class CabinetBillingTests
     [Fact]
     public async Task TopUpReturnsUnpaidLinkForAMethod()
     {
-        var (api, _) = FreshAccount();
+        var (api, _) = NewAccount.SignIn();
         var method = (await api.GetPaymentMethodsAsync()).First(m => m.IsAvailable && m.Id != "tribute");
         var r = await api.CreateTopUpAsync((int)method.MinAmountKopeks, method.Id, null);
         Assert.StartsWith("http", r.PaymentUrl);
@@ -78,7 +69,7 @@ public class CabinetBillingTests
     [Fact]
     public async Task AutopayOnAfterBankConfirmsAndOff()
     {
-        var (api, email) = FreshAccount();
+        var (api, email) = NewAccount.SignIn();
         var st = await api.GetAutopayStatusAsync();
         Assert.Equal(JsonValueKind.False, st.GetProperty("active").ValueKind);
         var link = await api.EnableAutopayAsync(st.GetProperty("consent_version").GetString());

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
-using CabinetServer;
 using ServiceLib.Common;
 using ServiceLib.Enums;
 using ServiceLib.Handler;
@@ -75,10 +74,7 @@ public class ConnectingTests
     [Fact]
     public async Task ServerListComesFromTheCabinetOnlyWithASubscription()
     {
-        const string email = "servers@example.com";
-        lock (TestEnv.State)
-            TestEnv.State.Accounts[email] = new Account { Email = email, Password = "x" };
-        var api = TestEnv.SignedIn(email);
+        var (api, email) = NewAccount.SignIn();
         var config = AppManager.Instance.Config;
         Task NoUpdate(bool ok, string msg) => Task.CompletedTask;
 

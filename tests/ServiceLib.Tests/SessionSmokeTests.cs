@@ -7,13 +7,12 @@ public class SessionSmokeTests
     [Fact]
     public void NewInstanceLoadsStoredSessionAndLogoutClearsIt()
     {
-        var api = TestEnv.SignedIn();
+        TestEnv.SignedIn();
         var again = new CabinetApi();
         Assert.True(again.IsLoggedIn);
         Assert.Equal(CabinetServer.State.DemoEmail, again.Email);
         again.Logout();
         Assert.False(new CabinetApi().IsLoggedIn);
         Assert.False(again.IsLoggedIn);
-        _ = api;
     }
 }

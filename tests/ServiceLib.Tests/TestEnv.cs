@@ -48,11 +48,13 @@ internal static class TestEnv
         return api;
     }
 
+    /// <summary>For the tests' own calls to the stand-in.</summary>
+    public static readonly HttpClient Http = new();
+
     /// <summary>A test's own call to the stand-in's control route (credit, subscription, …).</summary>
     public static async Task ControlAsync(string path, object body)
     {
-        using var http = new HttpClient();
-        var resp = await http.PostAsJsonAsync(Cabinet + path.TrimStart('/'), body);
+        var resp = await Http.PostAsJsonAsync(Cabinet + path.TrimStart('/'), body);
         resp.EnsureSuccessStatusCode();
     }
 }
