@@ -22,32 +22,24 @@ internal static class NewAccount
 public class CabinetPromoTests
 {
     [Fact]
-    public async Task PromoCodeAppliesOnceAndBecomesTheActiveDiscount()
+    public async Task PromoCodeAppliesOnceBecomesTheActiveDiscountAndShowsInTheHistory()
     {
         var (api, _) = NewAccount.SignIn();
+        Assert.Equal(0, (await api.GetMyPromoCodesAsync()).GetArrayLength());
         await api.ApplyPromoCodeAsync("WELCOME10");
         var discount = await api.GetActiveDiscountAsync();
         Assert.True(discount.IsActive);
         Assert.Equal(10, discount.DiscountPercent);
+        var row = Assert.Single((await api.GetMyPromoCodesAsync()).EnumerateArray());
+        Assert.Equal("WELCOME10", row.GetProperty("code").GetString());
+        Assert.Equal(JsonValueKind.String, row.GetProperty("used_at").ValueKind);
+        Assert.Equal(JsonValueKind.String, row.GetProperty("valid_until").ValueKind);
 
         Assert.Equal(409, await NewAccount.StatusOf(() => api.ApplyPromoCodeAsync("WELCOME10")));
         Assert.Equal(410, await NewAccount.StatusOf(() => api.ApplyPromoCodeAsync("WINTER2020")));
         var unknown = await Assert.ThrowsAsync<CabinetException>(() => api.ApplyPromoCodeAsync("NO-SUCH-CODE"));
         Assert.Equal(404, unknown.StatusCode);
         Assert.Equal("Промокод не найден", unknown.Message);
-    }
-
-    [Fact]
-    public async Task PromoHistoryListsTheAppliedCodes()
-    {
-        var (api, _) = NewAccount.SignIn();
-        Assert.Equal(0, (await api.GetMyPromoCodesAsync()).GetArrayLength());
-
-        await api.ApplyPromoCodeAsync("FRIEND15");
-        var row = Assert.Single((await api.GetMyPromoCodesAsync()).EnumerateArray());
-        Assert.Equal("FRIEND15", row.GetProperty("code").GetString());
-        Assert.Equal(JsonValueKind.String, row.GetProperty("used_at").ValueKind);
-        Assert.Equal(JsonValueKind.String, row.GetProperty("valid_until").ValueKind);
     }
 
     [Fact]

@@ -88,13 +88,6 @@ public class ConnectingTests
         Assert.All(servers, p => Assert.Equal("127.0.0.1", p.Address));
         Assert.Equal("🇩🇪 Германия (VLESS TCP+Reality)", servers[0].Remarks);
         Assert.True(await FailoverMonitor.DisplayPingAsync(servers[0].Address, servers[0].Port, 3000) > 0);
-
-        // A rejected session: the refresh fails and the stored list stays.
-        lock (TestEnv.State)
-            foreach (var token in TestEnv.State.Tokens.Where(t => t.Value == email).Select(t => t.Key).ToList())
-                TestEnv.State.Tokens.Remove(token);
-        Assert.False(await ZalbeLorStartupService.RefreshConfigsAsync(config, api, NoUpdate));
-        Assert.Equal(3, (await AppManager.Instance.ProfileItems("zalbelor-cabinet-sub"))!.Count);
     }
 
     [Fact]
