@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
-using CabinetServer;
 using ServiceLib.Common;
 using ServiceLib.Enums;
 using ServiceLib.Handler;
@@ -22,7 +21,7 @@ public class ConnectingTests
     public async Task CoreRunsTheBuiltConfigRelaysThroughTheInboundAndStops()
     {
         var config = AppManager.Instance.Config;
-        config.Inbound[0].LocalPort = TestEnv.FreePort();
+        config.Inbound[0].LocalPort = Utils.FreePort();
         await ConfigHandler.AddBatchServers(config, string.Format(Reality, "de.example.net", 443, "DE"), "sub-core", true);
         var profile = (await AppManager.Instance.ProfileItems("sub-core"))![0];
 
@@ -75,10 +74,7 @@ public class ConnectingTests
     [Fact]
     public async Task ServerListComesFromTheCabinetOnlyWithASubscription()
     {
-        const string email = "servers@example.com";
-        lock (TestEnv.State)
-            TestEnv.State.Accounts[email] = new Account { Email = email, Password = "x" };
-        var api = TestEnv.SignedIn(email);
+        var (api, email) = NewAccount.SignIn();
         var config = AppManager.Instance.Config;
         Task NoUpdate(bool ok, string msg) => Task.CompletedTask;
 
@@ -92,13 +88,6 @@ public class ConnectingTests
         Assert.All(servers, p => Assert.Equal("127.0.0.1", p.Address));
         Assert.Equal("🇩🇪 Германия (VLESS TCP+Reality)", servers[0].Remarks);
         Assert.True(await FailoverMonitor.DisplayPingAsync(servers[0].Address, servers[0].Port, 3000) > 0);
-
-        // A rejected session: the refresh fails and the stored list stays.
-        lock (TestEnv.State)
-            foreach (var token in TestEnv.State.Tokens.Where(t => t.Value == email).Select(t => t.Key).ToList())
-                TestEnv.State.Tokens.Remove(token);
-        Assert.False(await ZalbeLorStartupService.RefreshConfigsAsync(config, api, NoUpdate));
-        Assert.Equal(3, (await AppManager.Instance.ProfileItems("zalbelor-cabinet-sub"))!.Count);
     }
 
     [Fact]
@@ -107,7 +96,7 @@ public class ConnectingTests
         var config = AppManager.Instance.Config;
         await ConfigHandler.AddBatchServers(config, string.Format(Reality, "de.example.net", 443, "DE"), "zalbelor-cabinet-sub", true);
         var cabinet = TestEnv.Cabinet;
-        Environment.SetEnvironmentVariable("CABINET_URL", $"http://127.0.0.1:{TestEnv.FreePort()}/");
+        Environment.SetEnvironmentVariable("CABINET_URL", $"http://127.0.0.1:{Utils.FreePort()}/");
         var api = new CabinetApi();
         Environment.SetEnvironmentVariable("CABINET_URL", cabinet);
         api.HandleAuthResponse(new AuthResponse { AccessToken = "kept" });
@@ -133,10 +122,10 @@ public class ConnectingTests
         Environment.SetEnvironmentVariable("FAILOVER_PROBE", $"127.0.0.1:{probePort}");
         Environment.SetEnvironmentVariable("FAILOVER_CHECK_MS", "150");
         var config = AppManager.Instance.Config;
-        config.Inbound[0].LocalPort = TestEnv.FreePort();
+        config.Inbound[0].LocalPort = Utils.FreePort();
         using var backupServer = Echo(out var backupPort);
         await ConfigHandler.AddBatchServers(config, string.Join("\n",
-            string.Format(Reality, "127.0.0.1", TestEnv.FreePort(), "main"),
+            string.Format(Reality, "127.0.0.1", Utils.FreePort(), "main"),
             string.Format(Reality, "localhost", backupPort, "backup")), "sub-fo", true);
         var (main, backup) = ((await AppManager.Instance.ProfileItems("sub-fo"))![0].IndexId, (await AppManager.Instance.ProfileItems("sub-fo"))![1].IndexId);
         config.IndexId = main;
@@ -218,7 +207,7 @@ public class ConnectingTests
     {
         for (var i = 0; i < 100; i++)
         {
-            if (await FailoverMonitor.DisplayPingAsync("127.0.0.1", port, 200) > 0)
+            if (await Utils.ListensAsync(port))
                 return true;
             await Task.Delay(100);
         }

@@ -20,19 +20,22 @@ public partial class CabinetApi
         DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
     };
 
-    private static readonly string SessionFile = "session.json";
+    private const string SessionFile = "session.json";
     private readonly HttpClient _http;
     private SessionData _session;
 
     public CabinetApi(HttpClient? http = null)
     {
         _http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-        BaseUrl = Utils.Setting("CABINET_URL", "https://cabinet.example/").TrimEnd('/') + "/";
-        _session = LoadSession();
+        BaseUrl = ConfiguredBaseUrl();
+        _session = Utils.LoadJson<SessionData>(SessionFile, Json) ?? new SessionData();
     }
 
     /// <summary>The cabinet's address; the CABINET_URL setting overrides the production one.</summary>
     public string BaseUrl { get; }
+
+    /// <summary>The address a new client takes, for those that only need the address.</summary>
+    internal static string ConfiguredBaseUrl() => Utils.Setting("CABINET_URL", "https://cabinet.example/").TrimEnd('/') + "/";
 
     public string? Email => _session.Email;
     public string? DisplayName => _session.DisplayName;
@@ -50,7 +53,7 @@ public partial class CabinetApi
             Email = auth.Email,
             DisplayName = auth.DisplayName
         };
-        File.WriteAllText(Utils.DataPath(SessionFile), JsonSerializer.Serialize(_session, Json));
+        Utils.SaveJson(SessionFile, _session, Json);
     }
 
     public void Logout()
@@ -58,21 +61,6 @@ public partial class CabinetApi
         _session = new SessionData();
         try { File.Delete(Utils.DataPath(SessionFile)); }
         catch (Exception ex) { Logging.SaveLog("CabinetApi.Logout", ex); }
-    }
-
-    private static SessionData LoadSession()
-    {
-        try
-        {
-            var path = Utils.DataPath(SessionFile);
-            if (File.Exists(path))
-                return JsonSerializer.Deserialize<SessionData>(File.ReadAllText(path), Json) ?? new SessionData();
-        }
-        catch (Exception ex)
-        {
-            Logging.SaveLog("CabinetApi.LoadSession", ex);
-        }
-        return new SessionData();
     }
 
     /// <summary>Sends one request; a non-success reply throws <see cref="CabinetException"/>.</summary>
@@ -107,10 +95,10 @@ public partial class CabinetApi
 
     internal Task<JsonElement> GetAsync(string path, CancellationToken ct = default) => SendAsync(HttpMethod.Get, path, null, ct);
 
-    internal Task<T> GetAsync<T>(string path, CancellationToken ct = default) => SendAsync<T>(HttpMethod.Get, path, null, ct);
+    internal Task<T> GetAsync<T>(string path) => SendAsync<T>(HttpMethod.Get, path);
 
-    internal Task<JsonElement> PostAsync(string path, object? body = null, CancellationToken ct = default)
-        => SendAsync(HttpMethod.Post, path, body ?? new { }, ct);
+    internal Task<JsonElement> PostAsync(string path, object? body = null)
+        => SendAsync(HttpMethod.Post, path, body ?? new { });
 
     internal Task<T> PostAsync<T>(string path, object? body = null, CancellationToken ct = default)
         => SendAsync<T>(HttpMethod.Post, path, body ?? new { }, ct);

@@ -17,7 +17,7 @@ public static class FcErrorReporter
     private static readonly object FileGate = new();
     private static readonly SemaphoreSlim FlushGate = new(1, 1);
 
-    public sealed class ErrorReport
+    private sealed class ErrorReport
     {
         public string Id { get; set; } = Guid.NewGuid().ToString("N");
         public string Area { get; set; } = "";
@@ -116,5 +116,5 @@ public static class FcErrorReporter
     }
 
     private static void Store(List<ErrorReport> reports)
-        => File.WriteAllText(Utils.DataPath(PendingFile), JsonSerializer.Serialize(reports, CabinetApi.Json));
+        => Utils.SaveJson(PendingFile, reports, CabinetApi.Json);
 }

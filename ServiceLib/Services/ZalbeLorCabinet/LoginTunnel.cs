@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using ServiceLib.Common;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
@@ -65,23 +64,20 @@ public static class LoginTunnel
         await Gate.WaitAsync();
         try
         {
-            var cabinet = new Uri(new CabinetApi().BaseUrl);
+            var cabinet = new Uri(CabinetApi.ConfiguredBaseUrl());
             if (!_enabled || _coreStarted || await AnswersAsync(cabinet))
                 return;
 
             Logging.SaveLog("LoginTunnel: кабинет не отвечает напрямую — идём через резервный доступ");
-            // The link is parsed by the import and taken out again: the login's access is no server of the list.
-            var config = AppManager.Instance.Config;
-            await ConfigHandler.AddBatchServers(config, FcBeacon.EmergencyVless(), SubId, true);
-            var profile = (await AppManager.Instance.ProfileItems(SubId))?.FirstOrDefault();
-            await ConfigHandler.RemoveServersViaSubid(config, SubId, false);
+            // Parsed as the import parses it, but not stored: the login's access is no server of the list.
+            var profile = ConfigHandler.ParseShareText(FcBeacon.EmergencyVless(), SubId).FirstOrDefault();
             if (profile == null || !_enabled)
                 return;
 
-            var port = FreePort();
+            var port = Utils.FreePort();
             await CoreManager.Instance.LoadCore(new CoreConfigContext { Node = profile, LocalPort = port });
             _coreStarted = true;
-            for (var i = 0; i < 20 && !await ListensAsync(port); i++)
+            for (var i = 0; i < 20 && !await Utils.ListensAsync(port); i++)
                 await Task.Delay(250);
             if (_enabled)
             {
@@ -112,29 +108,6 @@ public static class LoginTunnel
         {
             return false;
         }
-    }
-
-    private static async Task<bool> ListensAsync(int port)
-    {
-        try
-        {
-            using var tcp = new TcpClient();
-            await tcp.ConnectAsync(IPAddress.Loopback, port);
-            return true;
-        }
-        catch (SocketException)
-        {
-            return false;
-        }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     /// <summary>
