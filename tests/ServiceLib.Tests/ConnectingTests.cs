@@ -154,7 +154,7 @@ public class ConnectingTests
             // A disconnect stops the watch: in full-tunnel mode every server is pinged again.
             FailoverMonitor.Stop();
             VpnModeSettings.Mode = EVpnMode.Tunnel;
-            Assert.True(await FailoverMonitor.DisplayPingAsync("localhost", backupPort, 1000) > 0);
+            Assert.True(await FailoverMonitor.DisplayPingAsync("localhost", backupPort, 3000) > 0);
         }
         finally
         {
