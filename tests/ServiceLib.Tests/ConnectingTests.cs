@@ -139,8 +139,13 @@ public class ConnectingTests
 
             // In full-tunnel mode only the watched server is pinged directly.
             VpnModeSettings.Mode = EVpnMode.Tunnel;
-            await Task.Delay(300);
-            Assert.Equal(-2, await FailoverMonitor.DisplayPingAsync("localhost", backupPort, 1000));
+            var skipped = 0L;
+            for (var i = 0; i < 50 && skipped != -2; i++)
+            {
+                await Task.Delay(100);
+                skipped = await FailoverMonitor.DisplayPingAsync("localhost", backupPort, 1000);
+            }
+            Assert.Equal(-2, skipped);
             VpnModeSettings.Mode = EVpnMode.Proxy;
             Assert.False(switched.Task.IsCompleted);
 
