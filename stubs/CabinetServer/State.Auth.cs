@@ -51,6 +51,17 @@ public partial class State
         Console.WriteLine($"[mail] {email}: {subject}: {code}");
     }
 
+    /// <summary>Uses up a mailed code: the account it was sent to, or null when it is wrong or spent.</summary>
+    public Account? TakeCode(Dictionary<string, string> codes, string? email, string? code)
+    {
+        lock (this)
+        {
+            if (!codes.TryGetValue(email ?? "", out var sent) || sent != code) return null;
+            codes.Remove(email!);
+            return Accounts[email!];
+        }
+    }
+
     /// <summary>Signs the account in from the requesting device: lists the device and issues a token.</summary>
     public object SignIn(Account account, HttpRequest request)
     {

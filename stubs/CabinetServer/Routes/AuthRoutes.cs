@@ -96,16 +96,8 @@ public static partial class Routes
 
         app.MapPost("/auth/email/verify", (EmailCodeRequest req, HttpRequest http, State s) =>
         {
-            Account? acc = null;
-            lock (s)
-            {
-                if (s.VerifyCodes.TryGetValue(req.Email ?? "", out var code) && code == req.Code)
-                {
-                    s.VerifyCodes.Remove(req.Email!);
-                    acc = s.Accounts[req.Email!];
-                    acc.Verified = true;
-                }
-            }
+            var acc = s.TakeCode(s.VerifyCodes, req.Email, req.Code);
+            if (acc != null) lock (s) acc.Verified = true;
             return acc == null ? Refusal(400, "Код не подошёл или устарел") : Results.Ok(s.SignIn(acc, http));
         });
 
@@ -128,15 +120,7 @@ public static partial class Routes
 
         app.MapPost("/auth/email/code/login", (EmailCodeRequest req, HttpRequest http, State s) =>
         {
-            Account? acc = null;
-            lock (s)
-            {
-                if (s.LoginCodes.TryGetValue(req.Email ?? "", out var code) && code == req.Code)
-                {
-                    s.LoginCodes.Remove(req.Email!);
-                    acc = s.Accounts[req.Email!];
-                }
-            }
+            var acc = s.TakeCode(s.LoginCodes, req.Email, req.Code);
             return acc == null ? Refusal(400, "Код не подошёл или устарел") : Results.Ok(s.SignIn(acc, http));
         });
 
