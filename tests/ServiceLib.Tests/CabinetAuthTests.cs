@@ -1,6 +1,9 @@
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using ServiceLib.Common;
 using ServiceLib.Services.ZalbeLorCabinet;
 using Demo = CabinetServer.State;
 
@@ -120,6 +123,50 @@ public class CabinetAuthTests
         finally
         {
             CabinetApi.SessionExpired -= onExpired;
+        }
+    }
+
+    /// <summary>The direct way to the cabinet: open, or blocked by sending everything to a dead local port.</summary>
+    private sealed class Blocker(int deadPort) : IWebProxy
+    {
+        public volatile bool Blocked;
+        public ICredentials? Credentials { get; set; }
+        public Uri GetProxy(Uri destination) => new($"http://127.0.0.1:{deadPort}");
+        public bool IsBypassed(Uri host) => !Blocked;
+    }
+
+    [Fact]
+    public async Task AClientMadeBeforeTheLoginWindowSignsInThroughTheLoginTunnel()
+    {
+        var (original, blocker) = (HttpClient.DefaultProxy, new Blocker(Utils.FreePort()));
+        HttpClient.DefaultProxy = blocker;
+        Environment.SetEnvironmentVariable("EMERGENCY_VLESS", $"vless://00000000-0000-0000-0000-000000000000@127.0.0.1:{new Uri(TestEnv.Cabinet).Port}?security=none#Reserve");
+        try
+        {
+            // The main window's client has talked to the cabinet before a logout opens the login window.
+            var api = SignedOut();
+            await api.CreatePairSessionAsync();
+            blocker.Blocked = true;
+            LoginTunnel.Enabled = true;
+            AuthResponse? auth = null;
+            for (var i = 0; i < 40 && auth == null; i++)
+            {
+                try { auth = await api.EmailLoginAsync(Demo.DemoEmail, Demo.DemoPassword); }
+                catch (HttpRequestException) { await Task.Delay(250); }
+            }
+            Assert.Equal(Demo.DemoEmail, auth?.Email);
+            var core = (int)JsonNode.Parse(File.ReadAllText(Utils.DataPath("core-config.json")))!["inbounds"]![0]!["port"]!;
+
+            LoginTunnel.Enabled = false;
+            await Assert.ThrowsAsync<HttpRequestException>(() => api.CreatePairSessionAsync());
+            await LoginTunnel.Stop();
+            Assert.False(await Utils.ListensAsync(core));
+        }
+        finally
+        {
+            HttpClient.DefaultProxy = original;
+            blocker.Blocked = false;
+            Environment.SetEnvironmentVariable("EMERGENCY_VLESS", null);
         }
     }
 }

@@ -26,7 +26,7 @@ public partial class CabinetApi
 
     public CabinetApi(HttpClient? http = null)
     {
-        _http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+        _http = http ?? new HttpClient(new HttpClientHandler { Proxy = LoginTunnel.Proxy }) { Timeout = TimeSpan.FromSeconds(20) };
         BaseUrl = ConfiguredBaseUrl();
         _session = Utils.LoadJson<SessionData>(SessionFile, Json) ?? new SessionData();
     }

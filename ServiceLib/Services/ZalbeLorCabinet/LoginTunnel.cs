@@ -20,6 +20,9 @@ public static class LoginTunnel
     private static volatile bool _enabled;
     private static bool _coreStarted;
 
+    /// <summary>The proxy of every cabinet client, one made before the login window opened included.</summary>
+    internal static IWebProxy Proxy => Route;
+
     public static bool Enabled
     {
         get => _enabled;
@@ -113,19 +116,21 @@ public static class LoginTunnel
     /// <summary>
     /// The process's default proxy, wrapped: requests to the cabinet's host go through the login
     /// tunnel while it is up, all others as the wrapped proxy says. HTTP clients read the default
-    /// proxy once, so it is put in place when the login window opens, before its first request.
+    /// proxy once, so it is put in place when the login window opens, before its first request;
+    /// the cabinet clients take it as their own proxy, so that it reaches those made before too.
     /// </summary>
     private sealed class CabinetRoute : IWebProxy
     {
         private IWebProxy? _inner;
+        private IWebProxy Inner => _inner ?? HttpClient.DefaultProxy;
 
         public volatile Uri? Through;
         public string Host = "";
 
         public ICredentials? Credentials
         {
-            get => _inner?.Credentials;
-            set { if (_inner != null) _inner.Credentials = value; }
+            get => Inner.Credentials;
+            set => Inner.Credentials = value;
         }
 
         public void Install()
@@ -141,8 +146,8 @@ public static class LoginTunnel
 
         private bool Tunnelled(Uri uri) => Through != null && uri.Host.Equals(Host, StringComparison.OrdinalIgnoreCase);
 
-        public Uri? GetProxy(Uri destination) => Tunnelled(destination) ? Through : _inner?.GetProxy(destination);
+        public Uri? GetProxy(Uri destination) => Tunnelled(destination) ? Through : Inner.GetProxy(destination);
 
-        public bool IsBypassed(Uri host) => !Tunnelled(host) && (_inner?.IsBypassed(host) ?? true);
+        public bool IsBypassed(Uri host) => !Tunnelled(host) && Inner.IsBypassed(host);
     }
 }
