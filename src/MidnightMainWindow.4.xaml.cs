@@ -203,6 +203,7 @@ public partial class MidnightMainWindow
         try
         {
             var win = new TopupWindow(_api) { Owner = this };
+            win.txtAmount.Text = tpAmount.Text.Trim();
             win.ShowDialog();
         }
         catch

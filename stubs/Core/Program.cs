@@ -1,7 +1,7 @@
 // Stand-in for the proxy core executable (xray) that CoreManager starts from the app folder.
 // It reads the config it is given, listens on the first inbound (127.0.0.1:<port>) and relays
-// SOCKS5 and HTTP CONNECT requests straight to the destination; the outbounds and routing of the
-// config are not applied. Usage: xray run -c <config.json>
+// SOCKS5, HTTP CONNECT and plain http:// proxy requests straight to the destination; the outbounds
+// and routing of the config are not applied. Usage: xray run -c <config.json>
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -69,9 +69,10 @@ static async Task<TcpClient?> Socks5Async(NetworkStream s)
     return remote;
 }
 
-// "CONNECT host:port HTTP/1.1" and its headers, read up to the blank line.
+// "CONNECT host:port HTTP/1.1" or "GET http://host/path HTTP/1.1" and its headers, read up to the blank line.
 static async Task<TcpClient?> HttpConnectAsync(NetworkStream s, byte first)
 {
+    const string BadGateway = "HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\n\r\n";
     var head = new List<byte> { first };
     var one = new byte[1];
     while (head.Count < 16384 && !(head.Count >= 4 && head[^1] == '\n' && head[^2] == '\r' && head[^3] == '\n' && head[^4] == '\r'))
@@ -81,6 +82,16 @@ static async Task<TcpClient?> HttpConnectAsync(NetworkStream s, byte first)
         head.Add(one[0]);
     }
     var parts = Encoding.ASCII.GetString(head.ToArray()).Split('\r')[0].Split(' ');
+    // A plain http:// request goes to its host with the request line in origin form, the rest as sent.
+    if (parts.Length == 3 && Uri.TryCreate(parts[1], UriKind.Absolute, out var url) && url.Scheme == "http")
+    {
+        var plain = await ConnectAsync(url.DnsSafeHost, url.Port);
+        if (plain == null)
+            await s.WriteAsync(Encoding.ASCII.GetBytes(BadGateway));
+        else
+            await plain.GetStream().WriteAsync(Encoding.ASCII.GetBytes($"{parts[0]} {url.PathAndQuery} {parts[2]}").Concat(head.Skip(head.IndexOf((byte)'\r'))).ToArray());
+        return plain;
+    }
     var colon = parts.Length > 1 ? parts[1].LastIndexOf(':') : -1;
     if (parts[0] != "CONNECT" || colon < 0 || !int.TryParse(parts[1][(colon + 1)..], out var port))
     {
@@ -90,7 +101,7 @@ static async Task<TcpClient?> HttpConnectAsync(NetworkStream s, byte first)
     var remote = await ConnectAsync(parts[1][..colon].Trim('[', ']'), port);
     await s.WriteAsync(Encoding.ASCII.GetBytes(remote != null
         ? "HTTP/1.1 200 Connection established\r\n\r\n"
-        : "HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\n\r\n"));
+        : BadGateway));
     return remote;
 }
 
