@@ -164,6 +164,8 @@ public class CabinetAuthTests
         }
         finally
         {
+            LoginTunnel.Enabled = false;
+            await LoginTunnel.Stop();
             HttpClient.DefaultProxy = original;
             blocker.Blocked = false;
             Environment.SetEnvironmentVariable("EMERGENCY_VLESS", null);
