@@ -141,6 +141,7 @@ public class CabinetAuthTests
         var (original, blocker) = (HttpClient.DefaultProxy, new Blocker(Utils.FreePort()));
         HttpClient.DefaultProxy = blocker;
         Environment.SetEnvironmentVariable("EMERGENCY_VLESS", $"vless://00000000-0000-0000-0000-000000000000@127.0.0.1:{new Uri(TestEnv.Cabinet).Port}?security=none#Reserve");
+        var core = 0;
         try
         {
             // The main window's client has talked to the cabinet before a logout opens the login window.
@@ -155,12 +156,10 @@ public class CabinetAuthTests
                 catch (HttpRequestException) { await Task.Delay(250); }
             }
             Assert.Equal(Demo.DemoEmail, auth?.Email);
-            var core = (int)JsonNode.Parse(File.ReadAllText(Utils.DataPath("core-config.json")))!["inbounds"]![0]!["port"]!;
+            core = (int)JsonNode.Parse(File.ReadAllText(Utils.DataPath("core-config.json")))!["inbounds"]![0]!["port"]!;
 
             LoginTunnel.Enabled = false;
             await Assert.ThrowsAsync<HttpRequestException>(() => api.CreatePairSessionAsync());
-            await LoginTunnel.Stop();
-            Assert.False(await Utils.ListensAsync(core));
         }
         finally
         {
@@ -170,5 +169,6 @@ public class CabinetAuthTests
             blocker.Blocked = false;
             Environment.SetEnvironmentVariable("EMERGENCY_VLESS", null);
         }
+        Assert.False(await Utils.ListensAsync(core));
     }
 }
