@@ -37,6 +37,7 @@ public partial class LoginWindow : Window
     private int _renewals;
     private DispatcherTimer? _tgHelpTimer;
     private string? _qrSessionId;
+    private bool _closed;
     private bool _syncingPassword; // чтобы не зациклиться между PasswordBox и TextBox
 
     public LoginWindow(CabinetApi api)
@@ -68,6 +69,7 @@ public partial class LoginWindow : Window
         Activated += OnWindowActivated;
         Closed += (_, _) =>
         {
+            _closed = true;
             LoginTunnel.Enabled = false;
             Task.Run(LoginTunnel.Stop);
             StopQrTimers();
@@ -245,6 +247,12 @@ public partial class LoginWindow : Window
         try
         {
             var session = await _api.CreatePairSessionAsync();
+            // A window closed while the request was pending starts no new timers.
+            if (_closed)
+            {
+                return;
+            }
+
             // One session id feeds both QR codes, the site link and the bot link, so a
             // confirmation from the browser, the phone or Telegram is found by the same poll.
             _qrSessionId = session.SessionId;
@@ -690,6 +698,7 @@ public partial class LoginWindow : Window
     {
         var email = txtRegEmail.Text?.Trim() ?? "";
         var password = txtRegPassword.Password ?? "";
+        var name = txtRegName.Text?.Trim();
         var referral = txtRegReferral.Text?.Trim();
         if (string.IsNullOrWhiteSpace(referral))
         {
@@ -710,9 +719,8 @@ public partial class LoginWindow : Window
         SetBusy(true);
         try
         {
-            // The display name is a fixed value here; the text typed in the name field is not
-            // sent.
-            await _api.EmailRegisterAsync("Пользователь", email, password, referral, captcha.Token);
+            // The name field is optional; left empty, the account takes a placeholder name.
+            await _api.EmailRegisterAsync(string.IsNullOrEmpty(name) ? "Пользователь" : name, email, password, referral, captcha.Token);
         }
         catch (CabinetException ex)
         {

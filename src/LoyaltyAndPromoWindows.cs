@@ -154,14 +154,14 @@ public class WheelWindow : SimpleListWindow
             var p1 = PolarPoint(cx, cy, r, startDeg);
             var p2 = PolarPoint(cx, cy, r, endDeg);
             pathFigure.Segments.Add(new LineSegment(p1, true));
-            // The large-arc flag is needed whenever a sector covers more than half the circle,
-            // which happens when there are fewer than two prizes. Otherwise WPF would draw the
-            // short arc between the same two points.
+            // The large-arc flag is needed whenever a sector covers more than half the circle.
+            // Otherwise WPF would draw the short arc between the same two points. A single prize
+            // covers the whole circle, whose arc starts and ends at one point, so it is an ellipse.
             pathFigure.Segments.Add(new ArcSegment(p2, new Size(r, r), 0, sectorAngle > 180, SweepDirection.Clockwise, true));
             pathFigure.Segments.Add(new LineSegment(new Point(cx, cy), true));
             var geom = new PathGeometry();
             geom.Figures.Add(pathFigure);
-            sectorPath.Data = geom;
+            sectorPath.Data = n == 1 ? new EllipseGeometry(new Point(cx, cy), r, r) : geom;
 
             canvas.Children.Add(sectorPath);
 
@@ -315,7 +315,7 @@ public class WheelWindow : SimpleListWindow
         string valueText = type switch
         {
             "subscription_days" => $"{value} дней подписки",
-            "balance_bonus" => $"{value / 100} ₽ на баланс",
+            "balance_bonus" => $"{MidnightMainWindow.Rub(value)} на баланс",
             "traffic_gb" => $"{value} ГБ трафика",
             "promocode" => "Промокод",
             "referral_boost" => "Реферал-буст активирован",

@@ -579,9 +579,10 @@ public partial class MidnightMainWindow : Window
     static bool IsBsProfile(string? remarks)
     {
         var n = remarks ?? "";
-        // The English mark needs a leading space, so a remark that begins with "BS" matches only
-        // through the Cyrillic check. OrdinalIgnoreCase also accepts "бс" and " bs".
+        // The English mark stands at the start or after a space, as in "BS-EEHdom".
+        // OrdinalIgnoreCase also accepts "бс" and " bs".
         return n.Contains("БС", StringComparison.OrdinalIgnoreCase)
+               || n.StartsWith("BS", StringComparison.OrdinalIgnoreCase)
                || n.Contains(" BS", StringComparison.OrdinalIgnoreCase);
     }
 

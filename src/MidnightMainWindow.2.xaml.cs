@@ -633,8 +633,10 @@ public partial class MidnightMainWindow : Window
 
         try
         {
-            await ZapretController.EnsureRunningAsync();
-            SetZapretUi(true);
+            if (await ZapretController.EnsureRunningAsync())
+                SetZapretUi(true);
+            else
+                FdMotion.SwapText(lblZapretNote, "Обход не запускается — нажмите «Выключить» и «Включить» ещё раз");
         }
         catch (Exception ex)
         {

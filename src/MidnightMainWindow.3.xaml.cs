@@ -54,9 +54,12 @@ namespace v2rayN.Views
                         }
                         catch (Exception ex)
                         {
-                            // If the reconnect fails, it is only logged. The UI keeps its previous
-                            // state and no error is shown.
+                            // If the reconnect fails, the watch stops, the connection is torn
+                            // down and the error is shown.
                             Logging.SaveLog("Midnight.Failover.reconnect", ex);
+                            FailoverMonitor.Stop();
+                            await FailConnectAsync("failover:" + ex.GetType().Name);
+                            SetError("Не удалось переключиться на запасную точку входа. Попробуйте ещё раз.");
                         }
                     });
                 });
@@ -551,13 +554,14 @@ namespace v2rayN.Views
                     items.AddRange(data.EnumerateArray());
 
                 foreach (var it in items) prList.Children.Add(BuildPromoRow(it));
+                prListEmpty.Text = "Вы ещё не активировали промокоды";
                 prListEmpty.Visibility = items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             }
             catch (Exception ex)
             {
                 Logging.SaveLog("Midnight.LoadPromoTab", ex);
-                // The empty-list text is replaced with the error message and is not restored on a
-                // later successful load.
+                // The empty-list text is replaced with the error message until a later successful
+                // load restores it.
                 prListEmpty.Text = "Не удалось загрузить историю кодов";
                 prListEmpty.Visibility = Visibility.Visible;
             }

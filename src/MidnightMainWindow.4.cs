@@ -514,7 +514,7 @@ public partial class MidnightMainWindow : Window
         {
             // Connection state is rechecked on the UI thread after the delay, since a disconnect
             // may have happened meanwhile.
-            await Dispatcher.InvokeAsync(async () =>
+            await await Dispatcher.InvokeAsync(async () =>
             {
                 if (!_isConnected) return;
                 Logging.SaveLog("Midnight.Reconnect: auto reconnect after resume/network change");

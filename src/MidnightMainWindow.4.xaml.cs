@@ -120,13 +120,14 @@ public partial class MidnightMainWindow
             try
             {
                 // After a successful delete the device list is rebuilt from the server. On failure
-                // the error is only logged, and the card stays as it is.
+                // the error is logged and shown, and the card stays as it is.
                 await _api.DeleteDeviceAsync(d.Hwid);
                 await LoadDevicesTabAsync();
             }
             catch (Exception ex)
             {
                 Logging.SaveLog("Midnight.DeleteDevice", ex);
+                ShowToast("Не удалось отвязать устройство: " + ex.Message);
             }
         };
         Grid.SetColumn(unbind, 2);
@@ -180,7 +181,7 @@ public partial class MidnightMainWindow
         }
         catch (Exception ex)
         {
-            // Non-cabinet errors keep the previous brush colour.
+            prError.Foreground = new SolidColorBrush(Color.FromRgb(0xEF, 0x53, 0x50));
             prError.Text = ex.Message;
         }
     }
@@ -301,7 +302,7 @@ public partial class MidnightMainWindow
     #region autopay tab — автопродление
 
     /// <summary>Копейки в рубли: без дробной части, если она нулевая.</summary>
-    private static string Rub(long kopeks) =>
+    internal static string Rub(long kopeks) =>
         kopeks % 100 == 0 ? $"{kopeks / 100} ₽" : $"{(kopeks / 100m):0.00} ₽";
 
     /// <summary>

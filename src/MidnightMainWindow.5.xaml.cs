@@ -41,6 +41,8 @@ public partial class MidnightMainWindow : Window
 
     #region Toast
 
+    private DispatcherTimer? _toastTimer;
+
     private void ShowToast(string message)
     {
         try
@@ -54,8 +56,10 @@ public partial class MidnightMainWindow : Window
             box.BeginAnimation(OpacityProperty,
                 new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)));
 
-            // The toast fades in over 180 ms and stays about 2.2 s before fading out.
-            var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(2200) };
+            // The toast fades in over 180 ms and stays about 2.2 s before fading out; a newer toast
+            // cancels the earlier one's timer.
+            _toastTimer?.Stop();
+            var timer = _toastTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(2200) };
             timer.Tick += (_, _) =>
             {
                 // Stopping here makes the timer fire only once.

@@ -20,6 +20,7 @@ public class QrPairWindow : Window
     private readonly DispatcherTimer _pollTimer;
     private string? _sessionId;
     private bool _polling;
+    private bool _closed;
 
     public bool Paired { get; private set; }
 
@@ -104,9 +105,9 @@ public class QrPairWindow : Window
         _pollTimer.Tick += async (_, _) => await PollAsync();
 
         Loaded += async (_, _) => await StartSessionAsync();
-        // Stopping the timer on close prevents polling and session recreation after the window is
-        // gone.
-        Closed += (_, _) => _pollTimer.Stop();
+        // Stopping the timer on close, and the flag that keeps a pending creation from starting
+        // it again, prevent polling and session recreation after the window is gone.
+        Closed += (_, _) => { _closed = true; _pollTimer.Stop(); };
     }
 
     private async Task StartSessionAsync()
@@ -114,6 +115,7 @@ public class QrPairWindow : Window
         try
         {
             var s = await _api.CreatePairSessionAsync(default);
+            if (_closed) return;
             _sessionId = s.SessionId;
             // The QR payload is the session id prefixed with "fcpair:", which the phone app reads
             // when it scans.

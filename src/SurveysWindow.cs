@@ -108,9 +108,10 @@ public class SurveysWindow : SimpleListWindow
         // it cannot use.
         while (true)
         {
-            // No question object means nothing is left to ask, so the list is reloaded to show the
-            // new state.
-            if (!data.TryGetProperty("question", out var q) || q.ValueKind != JsonValueKind.Object)
+            // No question object (under question, or next_question as an answer may carry it)
+            // means nothing is left to ask, so the list is reloaded to show the new state.
+            if ((!data.TryGetProperty("question", out var q) || q.ValueKind != JsonValueKind.Object)
+                && (!data.TryGetProperty("next_question", out q) || q.ValueKind != JsonValueKind.Object))
             {
                 await LoadAsync();
                 return;
