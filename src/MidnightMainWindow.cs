@@ -23,7 +23,7 @@ using Path = System.IO.Path;
 namespace v2rayN.Views;
 
 /// MAINWINDOW MIDNIGHT — WPF, FastConnect
-/// Rebuild B: ServiceLib reuse (logining, NodeSelector, v2rayN core).
+/// ServiceLib reuse (logining, NodeSelector, v2rayN core).
 /// No WebView2/HTML — XAML only. UI labels mix English and Russian by design.
 public partial class MidnightMainWindow : Window
 {
