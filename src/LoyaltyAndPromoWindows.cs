@@ -88,7 +88,7 @@ public class WheelWindow : SimpleListWindow
             Container.Children.Add(UiHelpers.Card(controls));
 
             // Текущие статусы
-            int? spinCost = config.TryGetProperty("spin_cost_days", out var sc) && sc.ValueKind == System.Text.Json.JsonValueKind.Number ? sc.GetInt32() : (int?)null;
+            int? spinCost = config.TryGetProperty("spin_cost_days", out var sc) && sc.ValueKind == System.Text.Json.JsonValueKind.Number ? sc.GetInt32() : null;
             // Spins are always paid in subscription days, and the cost text below assumes this.
             _paymentType = "subscription_days";
             _tvCost.Text = spinCost is not null ? $"Стоимость: {spinCost} дн. подписки" : "";
@@ -176,7 +176,7 @@ public class WheelWindow : SimpleListWindow
                 // The emoji shrinks as sectors get narrower: 32 for up to 6 prizes, 26 for up to
                 // 10, and 22 beyond that.
                 int emSize = n <= 6 ? 32 : n <= 10 ? 26 : 22;
-                var emBg = UiHelpers.EmojiImage(emoji, emSize) ?? (FrameworkElement)new TextBlock
+                var emBg = UiHelpers.EmojiImage(emoji, emSize) ?? new TextBlock
                 {
                     Text = emoji, FontSize = emSize - 6, FontFamily = UiHelpers.EmojiFont, Foreground = Brushes.White
                 };
@@ -373,7 +373,7 @@ public class PromoOffersWindow : SimpleListWindow
                             UiHelpers.Subtitle(o.NotificationType ?? ""),
                             !o.IsClaimed
                                 ? (o.IsActive
-                                    ? (UIElement)UiHelpers.PrimaryButton("Активировать", async () =>
+                                    ? UiHelpers.PrimaryButton("Активировать", async () =>
                                     {
                                         try
                                         {

@@ -361,7 +361,7 @@ namespace v2rayN.Views
                     if (ping > 0 && (best < 0 || ping < best)) best = ping;
                 }
                 // 0 и меньше — это не «быстро», а отказ.
-                long? result = best > 0 ? best : (long?)null;
+                long? result = best > 0 ? best : null;
                 UpdateCurrentPingBadge(result);
                 // Список перерисовываем только когда замер появился впервые или сдвинулся заметно.
                 if (best > 0)
