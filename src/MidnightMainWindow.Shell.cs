@@ -140,9 +140,9 @@ public partial class MidnightMainWindow : Window
         Show();
         if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
         var h = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-        // 9 is SW_RESTORE; setting WindowState alone may not restore a window hidden while
+        // Setting WindowState alone may not restore a window hidden while
         // minimized by StartInTray.
-        if (h != IntPtr.Zero && IsIconic(h)) ShowWindow(h, 9);
+        if (h != IntPtr.Zero && IsIconic(h)) ShowWindow(h, SwRestore);
         FitToWorkArea();
         Activate();
         // Toggling Topmost brings the window above others without leaving it pinned on top.
