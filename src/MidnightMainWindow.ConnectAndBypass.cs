@@ -822,7 +822,7 @@ public partial class MidnightMainWindow : Window
                 .OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings");
             // Only a DWORD ProxyEnable equal to 1 counts. A missing key, another type or any other
             // value leaves everything untouched.
-            if (key?.GetValue("ProxyEnable") is not int flag || flag != 1)
+            if (key?.GetValue("ProxyEnable") is not int proxyEnable || proxyEnable != 1)
                 return;
 
             var server = key.GetValue("ProxyServer") as string ?? "";

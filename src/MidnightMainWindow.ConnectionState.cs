@@ -26,13 +26,13 @@ namespace v2rayN.Views
         {
             try
             {
-                FailoverMonitor.Start(config, async guid =>
+                FailoverMonitor.Start(config, async indexId =>
                 {
                     await Dispatcher.InvokeAsync(async () =>
                     {
                         // This body runs on the UI thread through the Dispatcher, because it
                         // touches the profile list and the window state.
-                        SelectProfile(guid);
+                        SelectProfile(indexId);
                         // A failed save does not block the reconnect. The switch to the backup
                         // entry point still goes ahead.
                         try { await AppManager.Instance.SaveConfig(config); } catch { }
@@ -477,10 +477,9 @@ namespace v2rayN.Views
                 // 2.0 MB/s.
                 var dRx = Math.Max(0, totalRx - _prevRx);
                 var dTx = Math.Max(0, totalTx - _prevTx);
-                // Speed is in MB/s with a 1024-based divisor, not Mbit/s despite the variable
-                // name.
-                var downMbps = dRx / dt / 1024.0 / 1024.0;
-                var upMbps = dTx / dt / 1024.0 / 1024.0;
+                // Speed is in MB/s with a 1024-based divisor, not Mbit/s.
+                var downMBps = dRx / dt / 1024.0 / 1024.0;
+                var upMBps = dTx / dt / 1024.0 / 1024.0;
 
                 // СЕССИОННЫЙ итог: за всю сессию в правом счётчике, то есть за время
                 // ПОДКЛЮЧЕНИЯ, с момента первого замера.
@@ -489,8 +488,8 @@ namespace v2rayN.Views
                 var sessionMB = (_sessionUp + _sessionDown) / 1024.0 / 1024.0;
 
                 EnsureTickers();
-                _downTicker!.SetTarget(downMbps);
-                _upTicker!.SetTarget(upMbps);
+                _downTicker!.SetTarget(downMBps);
+                _upTicker!.SetTarget(upMBps);
                 _totalTicker!.SetTarget(sessionMB);
 
                 _prevRx = totalRx;

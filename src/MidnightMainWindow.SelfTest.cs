@@ -24,7 +24,7 @@ public partial class MidnightMainWindow
         void Line<T>(string label, T value) => report.AppendLine($"{label}: {value}");
 
         // Строка отчёта: «метка: результат замера».
-        async Task Speed(string label, string url) => Line(label, await ProbeUrlAsync(url));
+        async Task Probe(string label, string url) => Line(label, await ProbeUrlAsync(url));
         async Task Udp(string label) => Line(label, await UdpProbeAsync());
 
         report.AppendLine($"Самопроверка туннеля, {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
@@ -52,8 +52,8 @@ public partial class MidnightMainWindow
                 // The pause lets the connection settle before the first request, so early timeouts
                 // don't skew the timings.
                 await Task.Delay(1500);
-                await Speed("[обычный режим] youtube", "https://www.youtube.com");
-                await Speed("[обычный режим] ya.ru", "https://ya.ru");
+                await Probe("[обычный режим] youtube", "https://www.youtube.com");
+                await Probe("[обычный режим] ya.ru", "https://ya.ru");
                 Line("[обычный режим] скорость", await MeasureSpeedAsync());
                 await Udp("[обычный режим] UDP (игры, голос)");
                 Line("[обычный режим] игры", await ServicesProbeAsync());
@@ -77,10 +77,10 @@ public partial class MidnightMainWindow
             {
                 await Task.Delay(2500); // туннелю нужно время, чтобы встать
                 Line("адрес в туннеле", await PublicIpAsync());
-                await Speed("ya.ru (должен идти напрямую)", "https://ya.ru");
-                await Speed("youtube (через сервер)", "https://www.youtube.com");
-                await Speed("vk.com (напрямую)", "https://vk.com");
-                await Speed("telegram (через сервер)", "https://web.telegram.org");
+                await Probe("ya.ru (должен идти напрямую)", "https://ya.ru");
+                await Probe("youtube (через сервер)", "https://www.youtube.com");
+                await Probe("vk.com (напрямую)", "https://vk.com");
+                await Probe("telegram (через сервер)", "https://web.telegram.org");
                 Line("[туннель] скорость", await MeasureSpeedAsync());
                 await Udp("[туннель] UDP (игры, голос)");
                 Line("[туннель] игры", await ServicesProbeAsync());

@@ -127,8 +127,7 @@ public partial class MidnightMainWindow : Window
     {
         try
         {
-            var prfe = AppManager.Instance.Config;
-            _selectedIndexId = prfe.IndexId;
+            _selectedIndexId = AppManager.Instance.Config.IndexId;
 
             // While connected, the header falls through to show the actual server, with
             // "автовыбор" in the subtitle.
@@ -138,11 +137,11 @@ public partial class MidnightMainWindow : Window
                 var picked = LikelyAutoPick();
                 // Only a positive ping counts as an answer. Negative values are errors and 0 means
                 // untested, so both show the generic subtitle.
-                if (picked != null && _pings.TryGetValue(picked.IndexId, out var apms) && apms > 0)
+                if (picked != null && _pings.TryGetValue(picked.IndexId, out var pickedMs) && pickedMs > 0)
                 {
-                    var (an, _) = SplitNodeName(StripLeadingEmoji(picked.Remarks ?? "?"));
-                    lblServerSub.Text = "сейчас лучший: " + an;
-                    UpdateCurrentPingBadge(apms);
+                    var (pickedName, _) = SplitNodeName(StripLeadingEmoji(picked.Remarks ?? "?"));
+                    lblServerSub.Text = "сейчас лучший: " + pickedName;
+                    UpdateCurrentPingBadge(pickedMs);
                 }
                 else
                 {
@@ -170,9 +169,9 @@ public partial class MidnightMainWindow : Window
                 return;
 
             var (name, proto) = SplitNodeName(StripLeadingEmoji(profile.Remarks ?? "?"));
-            var (iso, fromCabinetFlag) = v2rayN.Common.CountryMapper.Parse(profile.Remarks);
-            if (proto.Length == 0 && !string.IsNullOrEmpty(fromCabinetFlag))
-                proto = fromCabinetFlag;
+            var (iso, countryName) = v2rayN.Common.CountryMapper.Parse(profile.Remarks);
+            if (proto.Length == 0 && !string.IsNullOrEmpty(countryName))
+                proto = countryName;
             // The protocol text is rebuilt from the profile when it is missing or only repeats the
             // name. For example, "VLESS (VLESS)" would otherwise show the type twice.
             if (proto.Length == 0 || proto.Equals(name, StringComparison.OrdinalIgnoreCase)

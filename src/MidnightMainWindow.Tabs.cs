@@ -43,7 +43,7 @@ public partial class MidnightMainWindow : Window
             rfInvited.Text = invited;
             // Integer division drops the kopeks, so 12345 shows as "123 ₽".
             rfEarned.Text = $"{earnedKopeks / 100} ₽";
-            rfStats.Text = $"{pendingKopeks / 100} ₽";
+            rfPending.Text = $"{pendingKopeks / 100} ₽";
 
             rfCode.Text = _refCode.Length > 0 ? $"РЕФ-КОД: {_refCode}" : "";
             rfLink.Text = _refLink.Length > 0 ? _refLink : "—";
@@ -439,8 +439,8 @@ public partial class MidnightMainWindow : Window
         // An id without a header entry keeps the previous title and subtitle.
         if (TabHeaders.TryGetValue(id, out var header))
         {
-            lblPageTitle.Text = header.Item1;
-            lblHeaderDate.Text = header.Item2;
+            lblPageTitle.Text = header.Title;
+            lblPageSubtitle.Text = header.Subtitle;
         }
 
         // Exactly one tab is visible for a known id. An unknown id hides every tab.
@@ -486,13 +486,13 @@ public partial class MidnightMainWindow : Window
             if (tab == null) return;
             // The transform is reset so a shown tab never keeps an offset left over from earlier.
             tab.RenderTransform = null;
-            var fa = new DoubleAnimation(0, 1, new Duration(TimeSpan.FromMilliseconds(140)))
+            var fade = new DoubleAnimation(0, 1, new Duration(TimeSpan.FromMilliseconds(140)))
             {
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
             };
             // While an animation holds Opacity, local writes have no visible effect. Clearing it
             // and setting 1 leaves the tab fully opaque with no animation attached.
-            fa.Completed += (_, _) =>
+            fade.Completed += (_, _) =>
             {
                 // Drop the animation so the layout value of 1 takes over cleanly.
                 tab.BeginAnimation(OpacityProperty, null);
@@ -500,7 +500,7 @@ public partial class MidnightMainWindow : Window
             };
             // A new BeginAnimation replaces any fade still running on the same tab, so quick tab
             // switches don't stack fades.
-            tab.BeginAnimation(OpacityProperty, fa);
+            tab.BeginAnimation(OpacityProperty, fade);
         }
         catch (Exception ex) { Logging.SaveLog("Midnight.FadeInTab", ex); }
     }

@@ -113,10 +113,10 @@ public partial class MidnightMainWindow
         unbind.MouseLeftButtonUp += async (_, _) =>
         {
             var name = d.DeviceModel ?? d.Hwid;
-            var ok = MessageBox.Show(this,
+            var answer = MessageBox.Show(this,
                 $"Отвязать «{name}»? Слот освободится сразу.",
                 "ZalbeLor", MessageBoxButton.YesNo, MessageBoxImage.Question);
-            if (ok != MessageBoxResult.Yes) return;
+            if (answer != MessageBoxResult.Yes) return;
             try
             {
                 // After a successful delete the device list is rebuilt from the server. On failure

@@ -151,19 +151,19 @@ public partial class MidnightMainWindow : Window
         _timer.Tick += (_, _) => { UpdateTimer(); UpdateTrafficStats();
             // Серверы, помеченные как упавшие (401/ошибка профиля) — перерисовать,
             // чтобы они скрылись из списка сразу, а не только после след. загрузки.
-            int v = FailoverMonitor.MarksVersion;
+            int marksVersion = FailoverMonitor.MarksVersion;
             // The set of currently failed IDs is compared as well as MarksVersion. This catches a
             // mark that ages out of FailedRecently without the version changing. The check walks
             // every profile on each one-second tick.
             string marked = string.Join(",", _allProfiles.Where(p => FailoverMonitor.FailedRecently(p.IndexId)).Select(p => p.IndexId));
-            if (v != _marksSeen || marked != _markedSeen) { _marksSeen = v; _markedSeen = marked; RenderServers(); }
+            if (marksVersion != _marksSeen || marked != _markedSeen) { _marksSeen = marksVersion; _markedSeen = marked; RenderServers(); }
             // Проверка текущего сервера — раз в 30 с, в фоне, без GUI.
             if (_isConnected && ++_pingTick >= 30) { _pingTick = 0; PingCurrentAsync(false); }
             // Проверка туннеля — раз в 5 с.
             if (_connectedViaTunnel && ++_tunnelWatchTick >= 5) { _tunnelWatchTick = 0; CheckTunnelAliveAsync(); }
         };
 
-        lblHeaderDate.Text = "Одна кнопка — и трафик идёт через выбранный сервер";
+        lblPageSubtitle.Text = "Одна кнопка — и трафик идёт через выбранный сервер";
         UpdateModeCards();
 
         // Страховка: TUN при старте выключен.
@@ -311,11 +311,11 @@ public partial class MidnightMainWindow : Window
 
             // ── --selftest-hold <минуты>: длительная проверка туннеля
             // на выбранном сервере, N минут.
-            string _shid = Environment.GetCommandLineArgs().SkipWhile(w => w != "--selftest-hold").Skip(1).FirstOrDefault();
+            string holdArg = Environment.GetCommandLineArgs().SkipWhile(w => w != "--selftest-hold").Skip(1).FirstOrDefault();
             // The test runs only when --selftest-hold is followed by an integer, the number of
             // minutes. A missing or non-numeric value skips the soak test.
-            if (_shid != null && int.TryParse(_shid, out int _hid))
-                _ = RunTunnelSoakTestAsync(_hid);
+            if (holdArg != null && int.TryParse(holdArg, out int holdMinutes))
+                _ = RunTunnelSoakTestAsync(holdMinutes);
         };
         Closed += (_, _) =>
         {

@@ -57,15 +57,15 @@ namespace v2rayN.Views
                 card.MouseLeave += (_, _) => AnimateBrush(fill, idle);
             }
 
-            var sp = new Grid();
-            sp.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); // флаг
-            sp.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            sp.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); // пинг
+            var grid = new Grid();
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); // флаг
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); // пинг
 
             // флаг = ISO страны из названия сервера → PNG из ресурсов.
             // никаких эмодзи-шрифтов: одни и те же PNG до подключения и после.
-            var cnd = CountryMapper.Parse(p.Remarks).Country;
-            var flagRect = BuildFlagRect(cnd, 26, 18);
+            var countryCode = CountryMapper.Parse(p.Remarks).Country;
+            var flagRect = BuildFlagRect(countryCode, 26, 18);
             Grid.SetColumn(flagRect, 0);
 
             // название БЕЗ эмодзи (флаг уже нарисован слева — эмодзи дублировали бы страну).
@@ -142,10 +142,10 @@ namespace v2rayN.Views
             pingChip.Child = pingText;
             Grid.SetColumn(pingChip, 2);
 
-            sp.Children.Add(flagRect);
-            sp.Children.Add(namePanel);
-            sp.Children.Add(pingChip);
-            card.Child = sp;
+            grid.Children.Add(flagRect);
+            grid.Children.Add(namePanel);
+            grid.Children.Add(pingChip);
+            card.Child = grid;
 
             card.MouseLeftButtonUp += async (_, _) =>
             {
