@@ -130,7 +130,7 @@ public class TicketCreateDialog : Window
             // AttachDiagnosticsAsync skip the attachment while the dialog still closes as a
             // success.
             var id = response.ValueKind == System.Text.Json.JsonValueKind.Object
-                     && response.TryGetProperty("id", out var c) ? c.ToString() : "";
+                     && response.TryGetProperty("id", out var idEl) ? idEl.ToString() : "";
             await AttachDiagnosticsAsync(id);
             DialogResult = true;
             Close();

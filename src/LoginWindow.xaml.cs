@@ -505,8 +505,8 @@ public partial class LoginWindow : Window
         // because its non-whitespace count is twelve. Comparing with the text already entered
         // stops every later activation from resubmitting a code that was just rejected.
         var digits = new string(clip.Where(char.IsDigit).ToArray());
-        var other = new string(clip.Where(c => !char.IsWhiteSpace(c)).ToArray());
-        if (digits.Length != CodeLength || other.Length != CodeLength || digits == (txtCode.Text ?? ""))
+        var nonWhitespace = new string(clip.Where(c => !char.IsWhiteSpace(c)).ToArray());
+        if (digits.Length != CodeLength || nonWhitespace.Length != CodeLength || digits == (txtCode.Text ?? ""))
         {
             return; // не код: текст вокруг или это то, что уже введено
         }
@@ -651,17 +651,17 @@ public partial class LoginWindow : Window
     private void OnReferralChanged(object sender, TextChangedEventArgs e)
     {
         // оставляем только буквы и цифры в верхнем регистре
-        var v = new string((txtRegReferral.Text ?? "").Where(char.IsLetterOrDigit).ToArray()).ToUpperInvariant();
-        if (txtRegReferral.Text != v)
+        var referral = new string((txtRegReferral.Text ?? "").Where(char.IsLetterOrDigit).ToArray()).ToUpperInvariant();
+        if (txtRegReferral.Text != referral)
         {
             txtRegReferral.TextChanged -= OnReferralChanged;
-            txtRegReferral.Text = v;
-            txtRegReferral.CaretIndex = v.Length;
+            txtRegReferral.Text = referral;
+            txtRegReferral.CaretIndex = referral.Length;
             txtRegReferral.TextChanged += OnReferralChanged;
         }
 
-        phRegReferral.Visibility = v.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
-        boxReferral.BorderBrush = v.Length >= 4 ? Tok("FdAccentBrush") : Tok("FdStrokeBrush");
+        phRegReferral.Visibility = referral.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+        boxReferral.BorderBrush = referral.Length >= 4 ? Tok("FdAccentBrush") : Tok("FdStrokeBrush");
     }
 
     private void RefreshRegisterButton()

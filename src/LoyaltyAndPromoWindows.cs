@@ -176,17 +176,17 @@ public class WheelWindow : SimpleListWindow
                 // The emoji shrinks as sectors get narrower: 32 for up to 6 prizes, 26 for up to
                 // 10, and 22 beyond that.
                 int emSize = n <= 6 ? 32 : n <= 10 ? 26 : 22;
-                var emBg = UiHelpers.EmojiImage(emoji, emSize) ?? new TextBlock
+                var emElement = UiHelpers.EmojiImage(emoji, emSize) ?? new TextBlock
                 {
                     Text = emoji, FontSize = emSize - 6, FontFamily = UiHelpers.EmojiFont, Foreground = Brushes.White
                 };
                 // Measure is called so DesiredSize is known before layout runs. Without it the
                 // size is 0 and the emoji would be placed with its top-left corner at the sector
                 // point instead of centred on it.
-                emBg.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-                Canvas.SetLeft(emBg, emPt.X - emBg.DesiredSize.Width / 2);
-                Canvas.SetTop(emBg, emPt.Y - emBg.DesiredSize.Height / 2);
-                canvas.Children.Add(emBg);
+                emElement.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+                Canvas.SetLeft(emElement, emPt.X - emElement.DesiredSize.Width / 2);
+                Canvas.SetTop(emElement, emPt.Y - emElement.DesiredSize.Height / 2);
+                canvas.Children.Add(emElement);
             }
         }
 

@@ -20,7 +20,7 @@ public partial class PromoCodeDialog : Window
         Loaded += (_, _) => txtCode.Focus();
         // The placeholder text is shown only while the box is empty and hides as soon as anything
         // is typed.
-        txtCode.TextChanged += (_, _) => lblHint2.Visibility = string.IsNullOrEmpty(txtCode.Text) ? Visibility.Visible : Visibility.Collapsed;
+        txtCode.TextChanged += (_, _) => phCode.Visibility = string.IsNullOrEmpty(txtCode.Text) ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private async void OnApplyClick(object sender, RoutedEventArgs e)

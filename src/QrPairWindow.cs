@@ -114,12 +114,12 @@ public class QrPairWindow : Window
     {
         try
         {
-            var s = await _api.CreatePairSessionAsync(default);
+            var session = await _api.CreatePairSessionAsync(default);
             if (_closed) return;
-            _sessionId = s.SessionId;
+            _sessionId = session.SessionId;
             // The QR payload is the session id prefixed with "fcpair:", which the phone app reads
             // when it scans.
-            _qrImage.Source = GenerateQr($"fcpair:{s.SessionId}");
+            _qrImage.Source = GenerateQr($"fcpair:{session.SessionId}");
             _status.Text = "● ОЖИДАЕТ СКАНИРОВАНИЯ";
             _status.Foreground = (Brush)Application.Current.FindResource("FdOkBrush");
             _pollTimer.Start();

@@ -16,7 +16,7 @@ namespace v2rayN.Views;
 public class ReviewDialog : Window
 {
     private readonly CabinetApi _api;
-    private readonly TextBox _txt;
+    private readonly TextBox _txtComment;
     private readonly Button _btnSend;
     private readonly TextBlock _lblHint;
     private readonly TextBlock _lblAsk;
@@ -116,7 +116,7 @@ public class ReviewDialog : Window
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(4)
         };
-        _txt = new TextBox
+        _txtComment = new TextBox
         {
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
@@ -129,7 +129,7 @@ public class ReviewDialog : Window
             MaxLength = 2000,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         };
-        border.Child = _txt;
+        border.Child = _txtComment;
         Grid.SetRow(border, 3);
         grid.Children.Add(border);
 
@@ -193,7 +193,7 @@ public class ReviewDialog : Window
         _btnSend.IsEnabled = false;
         try
         {
-            var raw = await _api.CreateReviewAsync(_rating, (_txt.Text ?? "").Trim());
+            var raw = await _api.CreateReviewAsync(_rating, (_txtComment.Text ?? "").Trim());
             // A server message is used only when the response is a JSON object with a "message"
             // property. Anything else falls back to the default thank-you text.
             var msg = raw.ValueKind == JsonValueKind.Object

@@ -15,10 +15,10 @@ public partial class SimpleListWindow : Window
         Common.DarkTitleBar.RoundCorners(this);
     }
 
-    public void SetTitle(string t)
+    public void SetTitle(string title)
     {
-        Title = t;
-        tvTitle.Text = t;
+        Title = title;
+        tvTitle.Text = title;
     }
 
     public void SetEmpty(string msg)

@@ -170,9 +170,9 @@ public class SurveysWindow : SimpleListWindow
                 await LoadAsync();
                 return;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                MessageBox.Show(this, ex2.Message, "Ошибка");
+                MessageBox.Show(this, ex.Message, "Ошибка");
                 return;
             }
         }

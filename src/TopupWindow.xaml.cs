@@ -54,12 +54,12 @@ public partial class TopupWindow : Window
             var minRub = methods.Min(m => m.MinAmountKopeks) / 100;
             if (minRub < 100) minRub = 100;
             // Быстрые суммы, первая — минимальная.
-            var s = checked(new[] { (int)minRub, (int)minRub * 2, (int)minRub * 3, (int)minRub * 5 });
+            var amounts = checked(new[] { (int)minRub, (int)minRub * 2, (int)minRub * 3, (int)minRub * 5 });
 
             quickAmounts.Children.Clear();
             // Distinct removes repeated amounts. Take(4) caps the buttons at the four grid
             // columns.
-            foreach (var q in s.Distinct().Take(4))
+            foreach (var amount in amounts.Distinct().Take(4))
             {
                 var btn = new Border
                 {
@@ -72,7 +72,7 @@ public partial class TopupWindow : Window
                     Cursor = Cursors.Hand,
                     Child = new TextBlock
                     {
-                        Text = $"{q} ₽",
+                        Text = $"{amount} ₽",
                         FontSize = 13,
                         Foreground = Tok("FdTextPrimaryBrush"),
                         HorizontalAlignment = HorizontalAlignment.Center,
@@ -80,7 +80,7 @@ public partial class TopupWindow : Window
                     }
                 };
                 // The amount goes into the text box as digits only, so PayAsync can parse it.
-                btn.MouseLeftButtonUp += (_, _) => { txtAmount.Text = q.ToString(); };
+                btn.MouseLeftButtonUp += (_, _) => { txtAmount.Text = amount.ToString(); };
                 quickAmounts.Children.Add(btn);
             }
 
