@@ -80,11 +80,9 @@ public class ContestsWindow : SimpleListWindow
                 }
                 else if (isAvailable)
                 {
-                    // Copies the id for the closure so each card's button keeps its own round.
-                    var localId = id;
                     stack.Children.Add(UiHelpers.PrimaryButton("Играть", async () =>
                     {
-                        await PlayAsync(localId);
+                        await PlayAsync(id);
                     }));
                 }
                 else

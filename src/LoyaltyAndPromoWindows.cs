@@ -220,8 +220,7 @@ public class WheelWindow : SimpleListWindow
         Grid.SetColumn(stripe, 0);
         grid.Children.Add(stripe);
 
-        var emImage = UiHelpers.EmojiImage(emoji, 22);
-        var tvEm = emImage ?? (UIElement)new TextBlock { Text = emoji, FontSize = 18, FontFamily = UiHelpers.EmojiFont, VerticalAlignment = VerticalAlignment.Center };
+        var tvEm = UiHelpers.EmojiImage(emoji, 22) ?? (UIElement)new TextBlock { Text = emoji, FontSize = 18, FontFamily = UiHelpers.EmojiFont, VerticalAlignment = VerticalAlignment.Center };
         if (tvEm is FrameworkElement fe) { fe.VerticalAlignment = VerticalAlignment.Center; fe.Margin = new Thickness(0, 0, 12, 0); }
         Grid.SetColumn(tvEm, 1);
         grid.Children.Add(tvEm);

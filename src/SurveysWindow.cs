@@ -69,10 +69,9 @@ public class SurveysWindow : SimpleListWindow
                 }
                 else
                 {
-                    var localId = responseId;
                     stack.Children.Add(UiHelpers.PrimaryButton(
                         answeredQ == 0 ? "Начать" : "Продолжить",
-                        async () => { await StartAsync(localId); }));
+                        async () => { await StartAsync(responseId); }));
                 }
 
                 Container.Children.Add(UiHelpers.Card(stack));
@@ -236,11 +235,9 @@ public class PollQuestionDialog : Window
                 Cursor = System.Windows.Input.Cursors.Hand,
                 FontSize = 14,
             };
-            // Copies the id per option so each button's closure keeps its own value.
-            var localId = id;
             btn.Click += (_, _) =>
             {
-                SelectedOptionId = localId;
+                SelectedOptionId = id;
                 DialogResult = true;
                 Close();
             };
