@@ -678,8 +678,7 @@ namespace v2rayN.Views
         {
             try
             {
-                var wnd = new TariffsWindow(_api) { Owner = this };
-                wnd.ShowDialog();
+                new TariffsWindow(_api) { Owner = this }.ShowDialog();
                 _ = LoadAccountTabAsync();
             }
             catch (Exception ex) { Logging.SaveLog("Midnight.OpenTariffs", ex); }
@@ -731,8 +730,7 @@ namespace v2rayN.Views
                 var ok = login.ShowDialog() == true && login.LoggedIn;
                 if (ok)
                 {
-                    var wnd = new MidnightMainWindow();
-                    wnd.Show();
+                    new MidnightMainWindow().Show();
                     // The flag is set before Close, so the closing handler treats this as a
                     // deliberate exit.
                     _userRequestedExit = true;

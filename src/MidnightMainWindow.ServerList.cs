@@ -78,8 +78,7 @@ public partial class MidnightMainWindow : Window
         {
             try
             {
-                object? raw = Marshal.PtrToStructure(lParam, typeof(MINMAXINFO));
-                if (raw is MINMAXINFO mmi)
+                if (Marshal.PtrToStructure(lParam, typeof(MINMAXINFO)) is MINMAXINFO mmi)
                 {
                     // Taking the nearest monitor still yields one when the window straddles two
                     // monitors or is off-screen.
@@ -294,8 +293,7 @@ public partial class MidnightMainWindow : Window
             .ToList();
         foreach (var p in rows)
         {
-            UIElement row = BuildServerCard(p);
-            serversPanel.Children.Add(row);
+            serversPanel.Children.Add(BuildServerCard(p));
         }
 
         if (FindName("lblServersCount") is TextBlock lblCount)

@@ -300,8 +300,7 @@ public partial class MidnightMainWindow : Window
     {
         try
         {
-            var dlg = new ReviewDialog(_api) { Owner = this };
-            dlg.ShowDialog();
+            new ReviewDialog(_api) { Owner = this }.ShowDialog();
         }
         catch (Exception ex) { Logging.SaveLog("Midnight.Review", ex); }
     }

@@ -234,8 +234,7 @@ namespace v2rayN.Views
         /// </summary>
         private async Task PingAllServersAsync(bool force = false)
         {
-            var running = _pingAllTask;
-            if (running is { IsCompleted: false })
+            if (_pingAllTask is { IsCompleted: false })
             {
                 await _pingAllTask;
                 // When the waited-on pass is fresh (for example, it ended 4 s ago), a forced retry
