@@ -20,7 +20,7 @@ using ServiceLib.Services.ZalbeLorCabinet;
 
 namespace v2rayN.Views
 {
-    public partial class MidnightMainWindow : Window, System.Windows.Markup.IComponentConnector
+    public partial class MidnightMainWindow : Window
     {
         private void StartFailoverWatch(ServiceLib.Models.Configs.Config config)
         {
