@@ -32,7 +32,7 @@ static async Task HandleAsync(TcpClient client)
         var first = new byte[1];
         if (await local.ReadAsync(first) == 0)
             return;
-        using var remote = first[0] == 5 ? await Socks5Async(local) : await HttpConnectAsync(local, first[0]);
+        using var remote = first[0] == 5 ? await Socks5Async(local) : await HttpProxyAsync(local, first[0]);
         if (remote == null)
             return;
         var up = remote.GetStream();
@@ -70,7 +70,7 @@ static async Task<TcpClient?> Socks5Async(NetworkStream s)
 }
 
 // "CONNECT host:port HTTP/1.1" or "GET http://host/path HTTP/1.1" and its headers, read up to the blank line.
-static async Task<TcpClient?> HttpConnectAsync(NetworkStream s, byte first)
+static async Task<TcpClient?> HttpProxyAsync(NetworkStream s, byte first)
 {
     const string BadGateway = "HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\n\r\n";
     var head = new List<byte> { first };

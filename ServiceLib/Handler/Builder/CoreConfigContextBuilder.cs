@@ -86,7 +86,7 @@ public static class CoreConfigContextBuilder
         var obj = new JsonObject();
         foreach (var (key, value) in pairs)
             if (value != null)
-                obj[key] = value switch { JsonNode node => node, string text => text, int number => number, bool yes => yes, _ => throw new ArgumentException(key) };
+                obj[key] = value switch { JsonNode node => node, string text => text, int number => number, bool boolean => boolean, _ => throw new ArgumentException(key) };
         return obj;
     }
 }

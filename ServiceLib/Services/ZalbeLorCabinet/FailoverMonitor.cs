@@ -167,7 +167,7 @@ public static class FailoverMonitor
         var probe = Utils.Setting("FAILOVER_PROBE", "1.1.1.1:80");
         var colon = probe.LastIndexOf(':');
         var host = Encoding.ASCII.GetBytes(probe[..colon]);
-        var target = int.Parse(probe[(colon + 1)..]);
+        var targetPort = int.Parse(probe[(colon + 1)..]);
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
@@ -179,7 +179,7 @@ public static class FailoverMonitor
             await s.ReadExactlyAsync(reply.AsMemory(0, 2), cts.Token);
             var request = new List<byte> { 5, 1, 0, 3, (byte)host.Length };
             request.AddRange(host);
-            request.AddRange([(byte)(target >> 8), (byte)target]);
+            request.AddRange([(byte)(targetPort >> 8), (byte)targetPort]);
             await s.WriteAsync(request.ToArray(), cts.Token);
             await s.ReadExactlyAsync(reply.AsMemory(0, 5), cts.Token);
             if (reply[1] != 0)

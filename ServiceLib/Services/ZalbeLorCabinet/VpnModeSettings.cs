@@ -6,7 +6,7 @@ namespace ServiceLib.Services.ZalbeLorCabinet;
 /// <summary>The user's connection choices; each change is stored at once in the data folder.</summary>
 public static class VpnModeSettings
 {
-    private const string File = "vpn-mode.json";
+    private const string FileName = "vpn-mode.json";
     private static readonly object Gate = new();
     private static State _state = Load();
 
@@ -30,12 +30,12 @@ public static class VpnModeSettings
         lock (Gate)
         {
             change(_state);
-            try { Utils.SaveJson(File, _state); }
+            try { Utils.SaveJson(FileName, _state); }
             catch (Exception ex) { Logging.SaveLog("VpnModeSettings.Save", ex); }
         }
     }
 
-    private static State Load() => Utils.LoadJson<State>(File) ?? new State();
+    private static State Load() => Utils.LoadJson<State>(FileName) ?? new State();
 
     private sealed class State
     {

@@ -11,9 +11,9 @@ public static class ZapretController
 {
     private const string PausedNote = "на паузе, пока работает полный туннель";
 
-    private static ZapretStrategy.SavedState S => ZapretStrategy.Saved;
+    private static ZapretStrategy.SavedState Saved => ZapretStrategy.Saved;
 
-    public static ZapretStrategy? Current => S.Strategies.FirstOrDefault(s => s.Name == S.Current) ?? S.Strategies.FirstOrDefault();
+    public static ZapretStrategy? Current => Saved.Strategies.FirstOrDefault(s => s.Name == Saved.Current) ?? Saved.Strategies.FirstOrDefault();
 
     public static string Note { get; private set; } = "";
 
@@ -25,8 +25,8 @@ public static class ZapretController
             var list = await api.GetZapretStrategiesAsync();
             if (list.Count == 0)
                 return;
-            lock (S)
-                S.Strategies = list;
+            lock (Saved)
+                Saved.Strategies = list;
             ZapretStrategy.Save();
         }
         catch (Exception ex)
@@ -41,7 +41,7 @@ public static class ZapretController
     /// <summary>The next strategy of the list, round the end.</summary>
     public static Task<string> TryNextAsync()
     {
-        var list = S.Strategies;
+        var list = Saved.Strategies;
         if (list.Count < 2)
             return Task.FromResult(list.Count == 0 ? NoListText : "Других способов пока нет — попробуйте позже");
         var at = Current is { } cur ? list.IndexOf(cur) : -1;
@@ -50,7 +50,7 @@ public static class ZapretController
 
     public static async Task DisableAsync()
     {
-        S.Enabled = false;
+        Saved.Enabled = false;
         ZapretStrategy.Save();
         Note = "";
         await TunServiceClient.Instance.StopZapretAsync();
@@ -106,8 +106,8 @@ public static class ZapretController
         var error = tunnel ? "" : await TunServiceClient.Instance.StartZapretAsync(strategy);
         if (error.Length > 0)
             return error;
-        S.Current = strategy.Name;
-        S.Enabled = true;
+        Saved.Current = strategy.Name;
+        Saved.Enabled = true;
         ZapretStrategy.Save();
         Note = tunnel ? PausedNote : "";
         return "";
